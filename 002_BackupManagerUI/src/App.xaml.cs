@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Microsoft.Extensions.Logging;
 using Serilog;
@@ -142,6 +143,7 @@ public partial class App : System.Windows.Application
         MainWindow = window;
         // Приложение завершается только явным вызовом Shutdown.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        window.Closed += (_, _) => Shutdown();
         window.Show();
     }
 

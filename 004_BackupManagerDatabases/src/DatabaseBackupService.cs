@@ -91,7 +91,7 @@ public sealed class DatabaseBackupService : IDatabaseBackup
     {
         // Only SQL Server can go without a password; a PostgreSQL source with Windows
         // authentication still reads its slot.
-        if (source.Authentication == DatabaseAuthentication.Windows && source.Kind == DatabaseKind.SqlServer)
+        if (source.Authentication == DatabaseAuthentication.Windows && source.Kind == DatabaseKind.MsSql)
             return null;
         // Runs before the read, so an internal slot id fails even when that slot holds a value.
         SecretIds.EnsureNotInternal(source.PasswordSecretId, "Сервер баз данных " + source.Describe());

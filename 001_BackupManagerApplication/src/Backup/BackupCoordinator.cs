@@ -110,14 +110,14 @@ public sealed class BackupCoordinator
             return BackupStartResult.Refused(BackupStartRefusal.LicenseRequired, licenseRefusal);
         }
 
-        // Shadow copying is switched off only when the job asks for it and the edition is not the
-        // free one, so the free edition keeps the job's own setting.
-        var forceNoVss = job.ShadowCopy != ShadowCopyMode.Disabled
-            && !(await _license.GetInfoAsync(cancellationToken)).IsFreeEdition;
+        // Shadow copying is a full-version feature: the free edition runs the job without it,
+        // whatever the job asks; a licence keeps the job's own setting.
+        var forceNoVss = job.ShadowCopy != ShadowCopyMode.Off
+            && (await _license.GetInfoAsync(cancellationToken)).IsFreeEdition;
 
         // The with expression builds a changed copy for this run, so the caller's job object keeps
         // its original shadow-copy mode.
-        if (forceNoVss) job = job with { ShadowCopy = ShadowCopyMode.Disabled };
+        if (forceNoVss) job = job with { ShadowCopy = ShadowCopyMode.Off };
 
         // A null priority makes this a using over null, which is allowed, so the engine runs at
         // the current priority. Otherwise the priority scope is disposed after the engine returns

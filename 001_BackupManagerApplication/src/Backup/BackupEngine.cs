@@ -222,7 +222,7 @@ public sealed class BackupEngine
 
         if (items.Count == 0)
         {
-            throw new BackupManagerException(ErrorCategory.Validation,
+            throw new BackupManagerException(ErrorCategory.Configuration,
                 $"В задании нет ни одной из {(job.Kind == JobKind.Files ? "папок" : "баз")} для копии.",
                 $"Задание «{job.Name}» ({job.Id}), вид {job.Kind}: список элементов пуст.");
         }
@@ -344,7 +344,7 @@ public sealed class BackupEngine
 
         if (job.FailOnUnreadableSourceFile && context.SkippedFiles.Count > 0)
         {
-            throw new BackupManagerException(ErrorCategory.Storage,
+            throw new BackupManagerException(ErrorCategory.StorageFull,
                 $"{context.SkippedFiles.Count} файлов не удалось прочитать, а задание требует считать это ошибкой.",
                 "Список пропущенных файлов: " + string.Join("; ", context.SkippedFiles.Take(20)));
         }
@@ -776,7 +776,7 @@ public sealed class BackupEngine
             if (drive.AvailableFreeSpace < needed)
             {
                 throw new BackupManagerException(
-                    ErrorCategory.Storage,
+                    ErrorCategory.StorageFull,
                     "На диске недостаточно свободного места для создания архива резервной копии.",
                     $"Каталог «{directory}» на диске «{drive.Name}»: доступно {drive.AvailableFreeSpace} байт, " +
                     $"требуется не менее {needed} байт.");
@@ -811,7 +811,7 @@ public sealed class BackupEngine
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
-            throw new BackupManagerException(ErrorCategory.Storage,
+            throw new BackupManagerException(ErrorCategory.StorageFull,
                 "Не удалось подготовить папку для временного архива.",
                 $"Каталог «{runDirectory}» задания «{job.Name}» создать не удалось: {ex.Message}", ex);
         }
@@ -851,7 +851,7 @@ public sealed class BackupEngine
         {
             context.ArchivePassword = await ReadArchivePasswordAsync(job, secretId, cancellationToken);
             var encrypted = _encryptedWriter?.Invoke(context.ArchivePassword)
-                ?? throw new BackupManagerException(ErrorCategory.Validation,
+                ?? throw new BackupManagerException(ErrorCategory.Configuration,
                     "Шифрование архива недоступно в этой сборке программы.",
                     $"Задание «{job.Name}»: в движке нет записи зашифрованных архивов.");
             archiveWriter = encrypted;
@@ -884,18 +884,18 @@ public sealed class BackupEngine
             context.Report(context.TotalFiles, p.BytesTransferred, context.TotalFiles, context.TotalBytes));
 
         var result = await _archiveReader.VerifyAsync(
-            context.TempArchivePath, ArchiveVerificationLevel.Integrity, context.ArchivePassword, progress, cancellationToken);
+            context.TempArchivePath, ArchiveVerificationLevel.Full, context.ArchivePassword, progress, cancellationToken);
 
         if (!result.Success)
         {
             throw new ArchiveException(
                 "Созданный архив не прошёл проверку, копия не будет отправлена на хранилище.",
-                $"Проверка «{context.TempArchivePath}» уровня {ArchiveVerificationLevel.Integrity} завершилась отказом: {result.FailureReason}");
+                $"Проверка «{context.TempArchivePath}» уровня {ArchiveVerificationLevel.Full} завершилась отказом: {result.FailureReason}");
         }
 
         _logger.LogInformation(
             "Архив проверен ({Level}): {EntryCount} записей, метаданные на месте",
-            ArchiveVerificationLevel.Integrity, result.EntryCount);
+            ArchiveVerificationLevel.Full, result.EntryCount);
     }
 
     /// <summary>
@@ -911,7 +911,7 @@ public sealed class BackupEngine
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             throw new BackupManagerException(
-                ErrorCategory.Storage,
+                ErrorCategory.StorageFull,
                 "Не удалось подготовить архив к отправке.",
                 $"Переименование «{context.TempArchivePath}» → «{context.LocalArchivePath}» не удалось: {ex.GetType().Name}: {ex.Message}", ex);
         }
@@ -1309,7 +1309,7 @@ public sealed class BackupEngine
                 return secret;
         }
 
-        throw new BackupManagerException(ErrorCategory.Validation,
+        throw new BackupManagerException(ErrorCategory.Configuration,
             "Пароль архива не сохранён: укажите его в задании. Копия не создана, старые копии сохранены.",
             $"Задание «{job.Name}»: секрет пароля архива «{secretId}» отсутствует.");
     }
@@ -1333,7 +1333,7 @@ public sealed class BackupEngine
 
             set = await _shadowCopies.CreateAsync(job.Sources.Select(s => s.Path).ToList(), cancellationToken);
         }
-        catch (ShadowCopyException ex) when (job.ShadowCopy == ShadowCopyMode.WhenPossible)
+        catch (ShadowCopyException ex) when (job.ShadowCopy == ShadowCopyMode.IfPossible)
         {
             context.ShadowWarning = $"Теневая копия не создана, файлы прочитаны с диска как есть (занятые программами могли не попасть в копию): {ex.Message}";
             _logger.LogWarning("Задание «{JobName}»: {Warning}", job.Name, context.ShadowWarning);
@@ -1341,7 +1341,7 @@ public sealed class BackupEngine
         }
         catch (ShadowCopyException ex)
         {
-            throw new BackupManagerException(ErrorCategory.Storage,
+            throw new BackupManagerException(ErrorCategory.StorageFull,
                 $"Теневая копия не создана, а задание делает копии только со снимком: {ex.Message}. Копия не создана, старые копии сохранены.",
                 $"Задание «{job.Name}»: режим теневой копии {job.ShadowCopy}, источники {string.Join("; ", job.Sources.Select(source => source.Path))}.",
                 ex);
@@ -1350,10 +1350,10 @@ public sealed class BackupEngine
         if (set.Unsupported.Count > 0)
         {
             var missed = string.Join("; ", set.Unsupported.Select(skip => $"«{skip.Path}» — {skip.Reason}"));
-            if (job.ShadowCopy == ShadowCopyMode.Always)
+            if (job.ShadowCopy == ShadowCopyMode.Required)
             {
                 await set.DisposeAsync();
-                throw new BackupManagerException(ErrorCategory.Storage,
+                throw new BackupManagerException(ErrorCategory.StorageFull,
                     $"Задание делает копии только со снимком, а у части источников снимка быть не может: {missed}. Копия не создана, старые копии сохранены. " +
                     "Уберите такие источники или выберите «теневая копия, если получится».",
                     $"Задание «{job.Name}»: источники без снимка — {missed}.");
@@ -1396,7 +1396,7 @@ public sealed class BackupEngine
         if (missingRoots.Count > 0)
         {
             throw new BackupManagerException(
-                ErrorCategory.Storage,
+                ErrorCategory.StorageFull,
                 "Источник не найден: " + string.Join(", ", missingRoots.Select(path => $"«{path}»"))
                 + ". Копия не создана, старые копии сохранены. Проверьте, подключён ли диск и существует ли папка.",
                 $"Задание «{context.Job.Name}»: отсутствуют источники {string.Join("; ", missingRoots)}; " +
@@ -1406,7 +1406,7 @@ public sealed class BackupEngine
         if (creation.FileCount == 0 && context.PlanOrFull.Type == BackupType.Full)
         {
             throw new BackupManagerException(
-                ErrorCategory.Storage,
+                ErrorCategory.StorageFull,
                 "В полную копию не попал ни один файл. Копия не создана, старые копии сохранены: проверьте источники и фильтры задания.",
                 $"Задание «{context.Job.Name}»: источников {context.Job.Sources.Count}, " +
                 $"файлов в архиве {creation.FileCount}.");
@@ -1509,7 +1509,7 @@ public sealed class BackupEngine
 
         if (_oneC is null)
         {
-            throw new BackupManagerException(ErrorCategory.Validation,
+            throw new BackupManagerException(ErrorCategory.Configuration,
                 "Выгрузку баз 1С делает служба DralaRex Backupper на компьютере с базами.",
                 $"Задание «{context.Job.Name}»: в движке нет выгрузки 1С.");
         }
@@ -1522,7 +1522,7 @@ public sealed class BackupEngine
         }
         catch (OneCBackupException ex)
         {
-            throw new BackupManagerException(ErrorCategory.OneC, ex.Message + " Копия не создана, старые копии сохранены.",
+            throw new BackupManagerException(ErrorCategory.DatabaseProcessing, ex.Message + " Копия не создана, старые копии сохранены.",
                 $"Задание «{context.Job.Name}»: {oneC.Describe()}, платформа «{oneC.PlatformPath ?? "самая новая"}».", ex);
         }
 

@@ -18,7 +18,7 @@ public static class JobTransfer
         // противном случае: чтобы экспорт самого простого набора читался прежними
         // версиями программы без ложного отказа «требуется обновление».
         var version = jobs.Any(static job =>
-            job.ShadowCopy != ShadowCopyMode.Never
+            job.ShadowCopy != ShadowCopyMode.Off
             || job.OneC != null
             || job.ArchivePasswordSecretId != null)
             ? 3

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BackupManager.Application.Operations;
-using BackupManager.Core.Logging;
-using BackupManager.Core.Options;
+using BackupManager.Core.Model;
 using Microsoft.Extensions.Logging;
 
 namespace BackupManager.Application.Maintenance;
@@ -26,7 +24,7 @@ public sealed class LogCleanupService
     /// <summary>
     /// Only top-level *.log files are considered. The age rule runs first, then the size cap.
     /// </summary>
-    public LogCleanupResult Cleanup(LogFilesOptions? options, string? logsRootFallback)
+    public LogCleanupResult Cleanup(LoggingSettings? options, string? logsRootFallback)
     {
         string? root = ResolveRoot(options, logsRootFallback);
         if (root is null || !Directory.Exists(root))
@@ -45,7 +43,7 @@ public sealed class LogCleanupService
 
         // Zero, negative or absent values disable the age rule, and maxMb below works the same
         // way.
-        int retentionDays = options?.retentionDays ?? 0;
+        int retentionDays = options?.RetainedDays ?? 0;
         if (retentionDays > 0)
         {
             DateTime threshold = NowUtc().AddDays(-retentionDays);
@@ -67,7 +65,7 @@ public sealed class LogCleanupService
             }
         }
 
-        int maxMb = options?.maxTotalMb ?? 0;
+        int maxMb = options?.MaxTotalSizeMegabytes ?? 0;
         if (maxMb > 0)
         {
             // Widened to long before multiplying so large caps cannot overflow int, e.g. 50 MB
@@ -115,19 +113,13 @@ public sealed class LogCleanupService
         return new LogCleanupResult { RemovedFileCount = removedCount, FreedBytes = freedBytes };
     }
 
-    private static string? ResolveRoot(LogFilesOptions? options, string? fallback)
+    private static string? ResolveRoot(LoggingSettings? options, string? fallback)
     {
-        // When logs live in the application folder, the fallback path is ignored.
-        if (options is { storeInApplicationFolder: true })
-        {
-            return AppDataPaths.ResolveFeatureLogsDirectory(options.path, "logs");
-        }
-
         // A blank fallback counts as no folder, so cleanup does nothing.
         return string.IsNullOrWhiteSpace(fallback) ? null : fallback;
     }
 
-    public string? ResolveRootPublic(LogFilesOptions? options, string? fallback)
+    public string? ResolveRootPublic(LoggingSettings? options, string? fallback)
     {
         return ResolveRoot(options, fallback);
     }

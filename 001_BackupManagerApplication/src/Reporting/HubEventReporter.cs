@@ -1,5 +1,4 @@
 using System.Globalization;
-using BackupManager.Application.Diagnostics;
 using BackupManager.Application.Formatting;
 using BackupManager.Application.Scheduling;
 using BackupManager.Application.Watchdog;
@@ -253,7 +252,7 @@ public sealed class HubEventReporter : INotificationDispatcher
         // Restored events are saved as Recovered rather than Active; all other events are saved as
         // Active.
         var state = notificationEvent.Kind is NotificationKind.StorageRestored or NotificationKind.ServiceRestored
-            ? AlertState.Recovered
+            ? AlertState.Resolved
             : AlertState.Active;
 
         await _alertState.SaveAsync(new AlertRecord

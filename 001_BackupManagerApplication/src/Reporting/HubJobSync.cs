@@ -664,9 +664,9 @@ public sealed class HubJobSync
             ScheduleKind.Daily => "ежедневно в " + times,
             ScheduleKind.Weekly => "в " + times + ", дни: " + string.Join(", ", schedule.DaysOfWeek.Select(DayName)),
             ScheduleKind.Monthly => $"ежемесячно {schedule.DayOfMonth} числа в {times}",
-            ScheduleKind.EveryMinutes => $"каждые {schedule.IntervalMinutes} мин, начиная с {schedule.TimeOfDay:hh\\:mm}",
-            ScheduleKind.EveryDays => $"раз в {schedule.IntervalDays} дн. в {times}",
-            ScheduleKind.EveryMonths => $"раз в {schedule.IntervalMonths} мес., {schedule.DayOfMonth} числа в {times}",
+            ScheduleKind.EveryNHoursMinutes => $"каждые {schedule.IntervalMinutes} мин, начиная с {schedule.TimeOfDay:hh\\:mm}",
+            ScheduleKind.EveryNDays => $"раз в {schedule.IntervalDays} дн. в {times}",
+            ScheduleKind.EveryNMonths => $"раз в {schedule.IntervalMonths} мес., {schedule.DayOfMonth} числа в {times}",
             _ => schedule.Kind.ToString(),
         };
     }

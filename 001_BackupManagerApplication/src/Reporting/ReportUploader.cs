@@ -327,14 +327,14 @@ public sealed class ReportUploader
             // The job fallback for measurements applies only when the failed target is of Pcloud
             // kind, and each measurement goes only to a job storage of a different kind, so the
             // same unreachable service is not retried.
-            if (!uploaded && fallback && target.Kind == StorageKind.Pcloud)
+            if (!uploaded && fallback && target.Kind == StorageKind.Hub)
             {
                 // Хранилище отчётов не ответило: каждый замер уходит на хранилище своего задания,
                 // если оно другого вида.
                 foreach (var item in group)
                 {
                     var job = jobs.FirstOrDefault(j => j.Id == item.Usage.JobId);
-                    if (job is not null && job.Storage.Kind != StorageKind.Pcloud)
+                    if (job is not null && job.Storage.Kind != StorageKind.Hub)
                     {
                         await TryUploadStorageUsageAsync(job.Storage, [item], cancellationToken);
                     }

@@ -121,8 +121,8 @@ public sealed class RetryExecutor
     {
         BackupManagerException manager => manager.Category,
         TimeoutException => ErrorCategory.Timeout,
-        IOException => ErrorCategory.FileLocked,
-        UnauthorizedAccessException => ErrorCategory.FileLocked,
+        IOException => ErrorCategory.Input,
+        UnauthorizedAccessException => ErrorCategory.Input,
         _ => ErrorCategory.Unknown,
     };
 }

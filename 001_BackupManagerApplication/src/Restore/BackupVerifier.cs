@@ -84,7 +84,7 @@ public sealed class BackupVerifier
                 // catch below becomes the summary.
                 var remoteFile = await provider.GetFileInfoAsync(remoteArchivePath, cancellationToken)
                     ?? throw new StorageException(
-                        ErrorCategory.FileOperation,
+                        ErrorCategory.Input,
                         "Резервная копия не найдена на сервере. Возможно, она была удалена.",
                         $"Файл «{remoteArchivePath}» отсутствует на {storage.Host}:{storage.Port}.");
 
@@ -144,7 +144,7 @@ public sealed class BackupVerifier
 
             var level = fullVerification
                 ? ArchiveVerificationLevel.Full
-                : ArchiveVerificationLevel.Quick;
+                : ArchiveVerificationLevel.StructureOnly;
 
             // Runs on the local copy only after the size and hash checks pass, so a truncated
             // download is reported as truncated rather than as a broken archive.

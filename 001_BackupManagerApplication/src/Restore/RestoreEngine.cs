@@ -137,7 +137,7 @@ public sealed class RestoreEngine
         {
             // Unknown exceptions are mapped to Internal with a generic user message. Details go
             // only to the log.
-            var category = exception is BackupManagerException known ? known.Category : ErrorCategory.Internal;
+            var category = exception is BackupManagerException known ? known.Category : ErrorCategory.Unknown;
             var message = exception is BackupManagerException typed
                 ? typed.UserMessage
                 : "При восстановлении произошла непредвиденная ошибка.";
@@ -261,7 +261,7 @@ public sealed class RestoreEngine
             if (!state.ExtractedPaths.Contains(dumpPath))
             {
                 throw new BackupManagerException(
-                    ErrorCategory.Validation,
+                    ErrorCategory.Configuration,
                     "Файл базы «" + database.Name + "» не извлечён из копии: в папке уже лежал файл с тем же именем, а перезапись выключена. "
                         + "Выберите пустую папку или включите перезапись и повторите восстановление.",
                     $"«{dumpPath}» нет среди извлечённых этим восстановлением ({state.ExtractedPaths.Count} файлов).",
@@ -435,7 +435,7 @@ public sealed class RestoreEngine
 
         var info = await provider.GetFileInfoAsync(remoteArchivePath, cancellationToken)
             ?? throw new StorageException(
-                ErrorCategory.NotFound,
+                ErrorCategory.Input,
                 "Резервная копия не найдена на сервере. Возможно, она была удалена.",
                 $"Файл «{remoteArchivePath}» отсутствует на {storage.Host}:{storage.Port}.",
                 null);
@@ -469,7 +469,7 @@ public sealed class RestoreEngine
 
         var level = state.Request.Options.FullVerification
             ? ArchiveVerificationLevel.Full
-            : ArchiveVerificationLevel.Structure;
+            : ArchiveVerificationLevel.StructureOnly;
 
         var transferProgress = new Progress<TransferProgress>(p =>
             state.Report(0, 0, p.BytesTransferred, state.ArchiveSizeBytes));
@@ -513,7 +513,7 @@ public sealed class RestoreEngine
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             throw new BackupManagerException(
-                ErrorCategory.Validation,
+                ErrorCategory.Configuration,
                 "Каталог восстановления недоступен для записи.",
                 $"Создание каталога «{destination}» не удалось: {exception.GetType().Name}: {exception.Message}",
                 exception);
@@ -676,7 +676,7 @@ public sealed class RestoreEngine
         if (linkedPath is not null)
         {
             throw new BackupManagerException(
-                ErrorCategory.Validation,
+                ErrorCategory.Configuration,
                 "В папке восстановления есть ссылка или точка соединения — восстановление остановлено: запись могла уйти за пределы папки.",
                 $"«{linkedPath}» — ссылка (reparse point) внутри каталога восстановления «{destination}».",
                 null);

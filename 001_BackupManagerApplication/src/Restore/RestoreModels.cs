@@ -49,7 +49,7 @@ public sealed record RestoreRequest
     /// <summary>Parily obnovy.</summary>
     public RestoreOptions Options { get; init; } = RestoreOptions.Default;
     /// <summary>Volitelný očekávaný SHA-256 celého archivu (manifest + ověření).</summary>
-    public string ExpectedSha256 { get; init; } = string.Empty;
+    public string? ExpectedSha256 { get; init; }
     /// <summary>Volitelné heslo archivu (AES-256, pokud je archiv šifrován).</summary>
     [JsonIgnore]
     public string? ArchivePassword { get; init; }

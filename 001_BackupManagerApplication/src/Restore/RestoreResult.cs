@@ -44,7 +44,7 @@ public sealed record RestoreResult
     public long BytesRestored { get; init; }
 
     /// <summary>Embedded metadata of the restored archive.</summary>
-    public BackupMetadata Metadata { get; init; }
+    public BackupMetadata? Metadata { get; init; }
 
     /// <summary>Phase that failed, or <see langword="null"/> on success.</summary>
     public RestorePhase? FailedPhase { get; init; }
@@ -58,6 +58,6 @@ public sealed record RestoreResult
     /// <summary>Non-fatal warnings observed during restore.</summary>
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
 
-    /// <summary><see langword="true"/> when <see cref="Status"/> is <see cref="RestoreStatus.Success"/> or <see cref="RestoreStatus.PartialSuccess"/>.</summary>
-    public bool IsSuccessful => Status is RestoreStatus.Success or RestoreStatus.PartialSuccess;
+    /// <summary><see langword="true"/> when <see cref="Status"/> is <see cref="RestoreStatus.Succeeded"/> or <see cref="RestoreStatus.SucceededWithWarnings"/>.</summary>
+    public bool IsSuccessful => Status is RestoreStatus.Succeeded or RestoreStatus.SucceededWithWarnings;
 }

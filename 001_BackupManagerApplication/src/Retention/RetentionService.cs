@@ -122,7 +122,7 @@ public sealed class RetentionService : IRetentionService
 
             var shares = jobs
                 .SelectMany(j => j.AllStorages)
-                .Where(s => s.Kind == StorageKind.Smb && s.Host.Trim().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Where(s => s.Kind == StorageKind.NetworkShare && s.Host.Trim().StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 .GroupBy(s => s.Host.Trim(), StringComparer.OrdinalIgnoreCase)
                 .Select(g => g.First());
 

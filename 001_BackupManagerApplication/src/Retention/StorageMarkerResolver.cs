@@ -154,7 +154,7 @@ public static class StorageMarkerResolver
     {
         // Only these kinds have sibling folders or shares that can be listed. All others skip the
         // search.
-        if (target.Kind is not (StorageKind.Windows or StorageKind.Ftp or StorageKind.Share))
+        if (target.Kind is not (StorageKind.NetworkShare or StorageKind.Ftp))
         {
             return null;
         }
@@ -166,7 +166,7 @@ public static class StorageMarkerResolver
         var found = new List<MarkerInfo>();
         try
         {
-            if (target.Kind == StorageKind.Share)
+            if (target.Kind == StorageKind.NetworkShare)
             {
                 // A share host has the form server\share. Cutting at the last backslash gives the
                 // server, whose other shares are then probed. A host without a backslash throws

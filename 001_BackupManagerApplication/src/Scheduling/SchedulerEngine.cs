@@ -197,7 +197,7 @@ public sealed class SchedulerEngine
 
             // Only failures that reachable storage or a license can cure are brought forward. Any
             // other failure waits for the hour set by the failure.
-            if (lastRun is not { Status: BackupStatus.Failed, ErrorCategory: ErrorCategory.DestinationUnreachable or ErrorCategory.AccessDenied or ErrorCategory.Cancelled or ErrorCategory.LicenseRequired })
+            if (lastRun is not { Status: BackupStatus.Failed, ErrorCategory: ErrorCategory.Network or ErrorCategory.Authentication or ErrorCategory.Cancelled or ErrorCategory.LicenseRequired })
             {
                 continue;
             }
@@ -426,7 +426,7 @@ public sealed class SchedulerEngine
             {
                 ScheduledForUtc = scheduledFor,
                 IsMissedRun = isMissedRun,
-            }, cancellationToken: cancellationToken);
+            }, progress: null, cancellationToken: cancellationToken);
 
             if (!result.Started)
             {

@@ -251,7 +251,7 @@ public sealed class BackupWatchdog
 
         // Recovery is announced only for an alert that is still open; a missing, normal or already
         // resolved record stays silent, so one outage gives one notice.
-        if (alert is null || alert.State is AlertState.Normal or AlertState.Resolved)
+        if (alert is null || alert.State is AlertState.None or AlertState.Resolved)
         {
             return;
         }

@@ -70,8 +70,8 @@ public sealed partial class DashboardViewModel : ObservableObject, IRefreshable
         JobsRunning = jobs.Count(static j => j.IsRunning);
         // «Предупреждение» счётчиком проблем не считаю: на главном экране такие
         // задания видны в таблице, но не тревожат статус сводки.
-        JobsWithProblems = jobs.Count(static j => j.Health is JobHealthState.Error
-            or JobHealthState.Stale or JobHealthState.Overdue);
+        JobsWithProblems = jobs.Count(static j => j.Health is JobHealthState.Problem
+            or JobHealthState.Overdue);
         // Max and Min over nullable dates skip nulls and return null when no job has a date,
         // including an empty job list.
         LastSuccessUtc = jobs.Select(static j => j.LastSuccessUtc).Max();

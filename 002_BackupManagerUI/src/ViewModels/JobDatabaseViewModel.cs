@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using BackupManager.Application.Formatting;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Model;

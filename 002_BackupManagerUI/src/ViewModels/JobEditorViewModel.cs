@@ -122,7 +122,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
         new(ScheduleKind.Daily, "Ежедневно"),
         new(ScheduleKind.Weekly, "По дням недели"),
         new(ScheduleKind.Monthly, "Ежемесячно"),
-        new(ScheduleKind.Interval, "Через равные промежутки"),
+        new(ScheduleKind.EveryNHoursMinutes, "Через равные промежутки"),
         new(ScheduleKind.EveryNDays, "Раз в несколько дней"),
         new(ScheduleKind.EveryNMonths, "Раз в несколько месяцев"),
     ];
@@ -246,7 +246,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
     /// </summary>
     private EffectiveJobKind Effective => Kind switch
     {
-        JobKind.Bases => EffectiveJobKind.Databases,
+        JobKind.Databases => EffectiveJobKind.Databases,
         JobKind.OneC => EffectiveJobKind.OneC,
         JobKind.Files => EffectiveJobKind.Files,
         _ => JobItems.EffectiveKind(_original),
@@ -254,7 +254,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
 
     public bool IsFilesKind => Kind == JobKind.Files;
 
-    public bool IsBasesKind => Kind is JobKind.Bases or JobKind.OneC;
+    public bool IsBasesKind => Kind is JobKind.Databases or JobKind.OneC;
 
     public bool IsLegacyMixed =>
         !Kind.HasValue && !_isNew && JobItems.EffectiveKind(_original) == EffectiveJobKind.Mixed;
@@ -279,7 +279,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
     public string KindTitle => Kind switch
     {
         JobKind.Files => "Файлы и папки",
-        JobKind.Bases => "Базы данных — каждая база отдельным архивом",
+        JobKind.Databases => "Базы данных — каждая база отдельным архивом",
         JobKind.OneC => "1С — каждая база отдельным архивом",
         _ => IsLegacyMixed ? "Задание прежней версии: папки, базы и 1С в одном архиве" : "Задание прежней версии",
     };
@@ -296,7 +296,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
         }
 
         Kind = kind;
-        if (kind == JobKind.Bases)
+        if (kind == JobKind.Databases)
         {
             Database.Enabled = true;
         }
@@ -364,7 +364,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
 
     public bool IsMonthly => ScheduleKind == ScheduleKind.Monthly;
 
-    public bool IsInterval => ScheduleKind == ScheduleKind.Interval;
+    public bool IsInterval => ScheduleKind == ScheduleKind.EveryNHoursMinutes;
 
     public bool IsEveryNDays => ScheduleKind == ScheduleKind.EveryNDays;
 
@@ -796,7 +796,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
     {
         if (!CanAddStorage)
         {
-            _dialogs.ShowWarning("У задания может быть не больше 5 хранилищ.", "MilaNor");
+            _dialogs.ShowWarning(IsFreeEdition ? "В бесплатной редакции у задания одно хранилище." : "У задания может быть не больше 5 хранилищ.", "MilaNor");
             return;
         }
 
@@ -950,7 +950,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
                 ScheduleKind.Weekly =>
                     $"в {runs}, дни: " + string.Join(", ", DaysOfWeek.Where(d => d.IsSelected).Select(d => d.Title)),
                 ScheduleKind.Monthly => $"ежемесячно {DayOfMonth} числа в {runs}",
-                ScheduleKind.Interval => $"каждые {FormatInterval(IntervalMinutes)}, начиная с {RunTimes.FirstOrDefault() ?? TimeOfDay}",
+                ScheduleKind.EveryNHoursMinutes => $"каждые {FormatInterval(IntervalMinutes)}, начиная с {RunTimes.FirstOrDefault() ?? TimeOfDay}",
                 ScheduleKind.EveryNDays => $"раз в {IntervalDays} дн. от {AnchorDate:dd.MM.yyyy} в {runs}",
                 ScheduleKind.EveryNMonths =>
                     $"раз в {IntervalMonths} мес., {DayOfMonth} числа, от {AnchorDate:MM.yyyy} в {runs}",
@@ -1024,7 +1024,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
             return false;
         }
 
-        if (Kind == JobKind.Bases && !Database.Enabled)
+        if (Kind == JobKind.Databases && !Database.Enabled)
         {
             error = "Укажите сервер баз данных и выберите базы.";
             SelectedTabIndex = 0;
@@ -1104,7 +1104,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
 
         // An interval schedule takes its start from the TimeOfDay field, not from the list. That
         // value replaces every listed time, so any extra times are not saved.
-        if (ScheduleKind == ScheduleKind.Interval)
+        if (ScheduleKind == ScheduleKind.EveryNHoursMinutes)
         {
             if (IntervalMinutes < 1)
             {
@@ -1157,9 +1157,9 @@ public sealed partial class JobEditorViewModel : ObservableObject
             ClientName = string.IsNullOrWhiteSpace(ClientName) ? null : ClientName.Trim(),
             Kind = Kind,
             ArchivePerItem = Kind == JobKind.Files && ArchivePerItem && BackupType == BackupType.Full,
-            Sources = Kind == JobKind.Bases ? [] : BuildSources(),
+            Sources = Kind == JobKind.Databases ? [] : BuildSources(),
             Database = (Kind is JobKind.Files or JobKind.OneC) ? null : database,
-            OneC = (Kind is JobKind.Files or JobKind.Bases) ? null : oneC,
+            OneC = (Kind is JobKind.Files or JobKind.Databases) ? null : oneC,
             ShadowCopy = ShadowCopy,
             ArchivePasswordSecretId = EncryptArchive ? _archivePasswordSecretId : null,
             Filters = _original.Filters with

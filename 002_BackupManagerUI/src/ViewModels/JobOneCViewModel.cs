@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using BackupManager.Core.Model;
 using BackupManager.Infrastructure.Ipc;
 using BackupManager.UI.Services;

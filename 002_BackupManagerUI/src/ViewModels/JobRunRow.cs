@@ -29,8 +29,8 @@ public sealed class JobRunRow
 
     public string StatusText => Record.Status switch
     {
-        BackupStatus.Succeeded => "Копия создана успешно",
-        BackupStatus.Warning => "Создана с предупреждениями",
+        BackupStatus.Success => "Копия создана успешно",
+        BackupStatus.CompletedWithWarnings => "Создана с предупреждениями",
         BackupStatus.Failed => "Завершилось ошибкой",
         BackupStatus.Cancelled => "Прервано",
         BackupStatus.Running => "Выполняется",
@@ -65,5 +65,5 @@ public sealed class JobRunRow
     /// </summary>
     public bool IsFailure => Record.Status is BackupStatus.Failed or BackupStatus.Cancelled;
 
-    public bool IsWarning => Record.Status == BackupStatus.Warning;
+    public bool IsWarning => Record.Status == BackupStatus.CompletedWithWarnings;
 }

@@ -486,8 +486,8 @@ public sealed partial class JobsViewModel(
         int? imported;
         try
         {
-            imported = await _connection.TryInvokeAsync(
-                (client, ct) => client.ImportJobsAsync(content, ct));
+            imported = await _connection.TryInvokeAsync<int?>(
+                async (client, ct) => await client.ImportJobsAsync(content, ct));
         }
         catch (RemoteInvocationException ex)
         {

@@ -70,6 +70,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     public bool HasOnlineMessage => !string.IsNullOrWhiteSpace(Info?.OnlineMessage);
 
     public string UpdatesText => Info?.UpdatesUntilUtc is { } u ? Date(u) : string.Empty;
+    public bool HasUpdates => Info?.UpdatesUntilUtc is not null;
 
     /// <summary>
     /// Early access is checked first, so an early access licence gets the site label even when it

@@ -314,9 +314,9 @@ public sealed partial class MainViewModel : ObservableObject
             return;
 
         var pause = !SchedulerPaused;
-        await _connection.TryInvokeAsync((client, token) => client.SetSchedulerPausedAsync(pause, token));
+        var done = await _connection.TryInvokeAsync((client, token) => client.SetSchedulerPausedAsync(pause, token));
 
-        if (pause)
+        if (pause && done)
             _dialogs.ShowInformation(
                 "Планировщик приостановлен.\n\nУже выполняющееся резервное копирование продолжит работу — пауза действует только на новые запуски.",
                 "MilaNor");

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using BackupManager.Core.Ipc;
 using BackupManager.UI.Services;
@@ -184,10 +185,13 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
     public bool IsDatabaseCopy => ShowDatabaseOptions && !string.IsNullOrEmpty(SelectedBackup?.ItemName);
 
     /// <summary>
-    /// Every restore asks the service to verify the archive first.
+    /// Проверка архива и даты файлов — по умолчаниям восстановления из настроек службы.
     /// </summary>
-    private const bool VerifyArchive = true;
-    private const bool PreserveTimestamps = true;
+    private bool VerifyArchive { get; set; } = true;
+    private bool PreserveTimestamps { get; set; } = true;
+
+    /// <summary>Умолчания восстановления из настроек службы уже прочитаны.</summary>
+    private bool _defaultsRead;
 
     [ObservableProperty]
     private ExistingFiles _existingFiles;
@@ -242,6 +246,14 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
         if (jobs is null)
         {
             return;
+        }
+        // Умолчания из настроек — один раз: дальше выбор остаётся за пользователем.
+        if (!_defaultsRead && await _connection.TryInvokeAsync((c, token) => c.GetSettingsAsync(token)) is { } settings)
+        {
+            _defaultsRead = true;
+            VerifyArchive = settings.RestoreDefaults.VerifyArchive;
+            PreserveTimestamps = settings.RestoreDefaults.PreserveTimestamps;
+            ExistingFiles = settings.RestoreDefaults.Overwrite ? ExistingFiles.Replace : ExistingFiles.Skip;
         }
         var options = new List<JobFilterOption>();
         options.AddRange(jobs.OrderBy(j => j.ClientName ?? string.Empty, StringComparer.CurrentCulture)
@@ -684,19 +696,3 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
         }
     }
 }
-
-/// <summary>Вариант записи в список заданий: <see cref="JobId"/> пуст для пункта «Все задания».</summary>
-public sealed record JobFilterOption(Guid? JobId, string Title, IReadOnlyList<string>? Storages = null)
-{
-    /// <summary>Тип сервера заполняется только для заданий, у которых есть базовый блок.</summary>
-    public string? DatabaseServer { get; init; }
-}
-
-/// <summary>Вариант «какие файлы пропустить / заменить / оставить оба» для списка.</summary>
-public sealed record ExistingFilesOption(ExistingFiles Value, string Title);
-
-/// <summary>Вариант восстановления базы данных для списка.</summary>
-public sealed record DatabaseModeOption(DatabaseRestoreMode Value, string Title);
-
-/// <summary>Хранилище задания в списке: индекс и название.</summary>
-public sealed record StorageOption(int Index, string Title);

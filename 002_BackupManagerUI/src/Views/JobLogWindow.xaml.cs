@@ -30,6 +30,6 @@ public partial class JobLogWindow : Window
         await report.RefreshAsync();
         // ShowDialog blocks until the window closes, so the returned task completes only after the
         // user dismisses it.
-        new JobLogWindow { DataContext = report, Owner = Application.Current.MainWindow }.ShowDialog();
+        new JobLogWindow { DataContext = report, Owner = System.Windows.Application.Current.MainWindow }.ShowDialog();
     }
 }

@@ -120,7 +120,7 @@ public partial class MessageWindow : Window
     /// </summary>
     internal static Window? OwnerWindow()
     {
-        var app = Application.Current;
+        var app = System.Windows.Application.Current;
         if (app is null)
         {
             return null;

@@ -74,7 +74,7 @@ public sealed class EncryptedZipArchiveWriter(
                     zip.Password = _password;
                     // Any level other than Store maps to deflate level 6; there is no separate
                     // mapping for other values.
-                    zip.SetLevel(compression == ArchiveCompressionLevel.Store ? 0 : 6);
+                    zip.SetLevel(compression == ArchiveCompressionLevel.NoCompression ? 0 : 6);
 
                     await foreach (var file in files.WithCancellation(cancellationToken))
                     {
@@ -176,7 +176,7 @@ public sealed class EncryptedZipArchiveWriter(
         };
     }
 
-    private static bool TryOpen(ScannedFile file, out Stream? stream, out ScanIssue? issue)
+    internal static bool TryOpen(ScannedFile file, out Stream? stream, out ScanIssue? issue)
     {
         try
         {

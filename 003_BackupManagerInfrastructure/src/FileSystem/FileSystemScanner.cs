@@ -81,7 +81,7 @@ public sealed class FileSystemScanner : IFileScanner
         {
             issues.Add(new ScanIssue(
                 PathUtilities.ToDisplayPath(fullSourcePath),
-                ScanIssueKind.NotFound,
+                ScanIssueKind.SourceMissing,
                 "Источник не найден: путь не существует или недоступен."));
             _logger.LogWarning("Источник {Path} не найден, он пропущен", PathUtilities.ToDisplayPath(fullSourcePath));
             yield break;

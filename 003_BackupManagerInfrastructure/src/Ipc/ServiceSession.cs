@@ -326,7 +326,7 @@ public sealed class ServiceSession(
         return _service.TestStorageTargetAsync(storage, cancellationToken);
     }
 
-    public Task<StorageFolderListing> ListStorageFoldersAsync(StorageTarget storage, string path, CancellationToken cancellationToken)
+    public Task<StorageFolderListing> ListStorageFoldersAsync(StorageTarget storage, string? path, CancellationToken cancellationToken)
     {
         RequireAdministrator(nameof(ListStorageFoldersAsync));
         return _service.ListStorageFoldersAsync(storage, path, cancellationToken);
@@ -346,7 +346,7 @@ public sealed class ServiceSession(
     }
 
     // Пароли (FTP, S3, SSH, PG, SMB) хранит служба сама — записываются через неё и только администратором.
-    public async Task SetSecretAsync(string secretId, string secretValue, CancellationToken cancellationToken)
+    public async Task SetSecretAsync(string secretId, string? secretValue, CancellationToken cancellationToken)
     {
         // The secret value is passed straight to the service and is never logged here.
         RequireAdministrator(nameof(SetSecretAsync));
@@ -366,7 +366,7 @@ public sealed class ServiceSession(
     }
 
     // Ввод ключа лицензии — только администратором.
-    public Task<LicenseKeyResult> SetLicenseKeyAsync(string key, CancellationToken cancellationToken)
+    public Task<LicenseKeyResult> SetLicenseKeyAsync(string? key, CancellationToken cancellationToken)
     {
         RequireAdministrator(nameof(SetLicenseKeyAsync));
         return _service.SetLicenseKeyAsync(key, cancellationToken);

@@ -3,9 +3,6 @@ using System.Diagnostics;
 
 namespace BackupManager.Infrastructure.OneC;
 
-/// <summary>Итог запуска программы.</summary>
-public sealed record ProcessRunResult(int ExitCode, bool TimedOut);
-
 /// <summary>Запуск внешних программ (конфигуратор 1С) с ограничением по времени.</summary>
 public sealed class ProcessRunner : IProcessRunner
 {

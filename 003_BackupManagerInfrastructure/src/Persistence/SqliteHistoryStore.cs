@@ -141,7 +141,7 @@ public sealed class SqliteHistoryStore(SqliteDatabase database) : IHistoryStore
         {
             JobId = jobId,
             Success = (int)BackupStatus.Success,
-            Warning = (int)BackupStatus.Warning
+            Warning = (int)BackupStatus.CompletedWithWarnings
         });
         return row?.ToRecord();
     }
@@ -180,7 +180,7 @@ public sealed class SqliteHistoryStore(SqliteDatabase database) : IHistoryStore
         {
             JobId = jobId,
             Success = (int)BackupStatus.Success,
-            Warning = (int)BackupStatus.Warning
+            Warning = (int)BackupStatus.CompletedWithWarnings
         });
         return rows.Select(r => r.ToRecord()).ToList();
     }

@@ -59,7 +59,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
 
         // Only the hub root is accepted. Report files live under /reports, which
         // TestConnectionAsync and EnsureDirectoryAsync derive from it.
-        if (RemotePath.Normalize(target.RemoteRootPath) != "/") throw new ConfigurationException("У центра отчётов напрямую корневая папка всегда «/»: другие папки центр не отдаёт.", $"StorageTarget.RemoteRootPath = «{target.RemoteRootPath}» для вида {nameof(StorageProviderKind.HubDirect)} ({target.Host}:{target.Port}).");
+        if (RemotePath.Normalize(target.RemoteRootPath) != "/") throw new ConfigurationException("У центра отчётов напрямую корневая папка всегда «/»: другие папки центр не отдаёт.", $"StorageTarget.RemoteRootPath = «{target.RemoteRootPath}» для вида {nameof(StorageKind.Hub)} ({target.Host}:{target.Port}).");
 
         _baseUri = BuildBaseUri(target.Host, target.Port);
 
@@ -179,7 +179,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         catch (BackupManagerException exception)
         {
             _logger.LogWarning(exception, "Проверка хранилища {Host}:{Port} не прошла: {Details}", _target.Host, _target.Port, exception.TechnicalDetails);
-            steps.Add(new StorageTestStep(exception.Category == ErrorCategory.AuthenticationFailed ? "Вход" : "Подключение", false, exception.TechnicalDetails));
+            steps.Add(new StorageTestStep(exception.Category == ErrorCategory.Authentication ? "Вход" : "Подключение", false, exception.TechnicalDetails));
             return new StorageTestResult { Success = false, Steps = steps, Summary = exception.UserMessage, ErrorCategory = exception.Category };
         }
 
@@ -205,7 +205,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
             if (created is null || created.SizeBytes != probeData.Length)
             {
                 steps.Add(new StorageTestStep("Запись", false, $"размер проверочного файла в центре {created?.SizeBytes.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "неизвестен"} вместо {probeData.Length}"));
-                return new StorageTestResult { Success = false, Steps = steps, Summary = "Центр принял файл, но его размер не совпал с отправленным.", ErrorCategory = ErrorCategory.RemoteStorageError };
+                return new StorageTestResult { Success = false, Steps = steps, Summary = "Центр принял файл, но его размер не совпал с отправленным.", ErrorCategory = ErrorCategory.StorageFull };
             }
 
             steps.Add(new StorageTestStep("Запись", true, "проверочный файл загружен, проверен и удалён"));
@@ -230,7 +230,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         // Both "/" and "/reports" are accepted because the hub root and its reports folder already
         // exist. Any other path fails without contacting the hub.
         if (path != "/" && path != ReportsFolder)
-            throw new StorageException(ErrorCategory.ConfigurationError, $"В центре отчётов напрямую есть только папка «{ReportsFolder}»; папку «{path}» создать нельзя.", $"{nameof(EnsureDirectoryAsync)}(«{remotePath}») для центра {_baseUri}.");
+            throw new StorageException(ErrorCategory.Configuration, $"В центре отчётов напрямую есть только папка «{ReportsFolder}»; папку «{path}» создать нельзя.", $"{nameof(EnsureDirectoryAsync)}(«{remotePath}») для центра {_baseUri}.");
         await EnsureVerifiedAsync(cancellationToken);
     }
 
@@ -290,7 +290,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         // The limit is 8 × 1024 × 1024 bytes. The whole stream is read first, so the check applies
         // to actual content, and expectedLength is not used for it.
         if (buffer.Length > 8388608L)
-            throw new StorageException(ErrorCategory.RemoteStorageError, $"Файл «{RemotePath.GetFileName(path)}» больше 8 МБ: центр напрямую такие не принимает.", $"Загрузка «{path}» в {_baseUri}: {buffer.Length} байт при пределе 8388608.");
+            throw new StorageException(ErrorCategory.StorageFull, $"Файл «{RemotePath.GetFileName(path)}» больше 8 МБ: центр напрямую такие не принимает.", $"Загрузка «{path}» в {_baseUri}: {buffer.Length} байт при пределе 8388608.");
 
         var bytes = buffer.ToArray();
         using var request = new HttpRequestMessage(HttpMethod.Put, Action("file", ("path", path)))
@@ -378,7 +378,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
     {
         var name = RemotePath.GetFileName(path);
         if (!HubDirectProtocol.ClientWritableSuffixes.Any(suffix => name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)))
-            throw new StorageException(ErrorCategory.ConfigurationError,
+            throw new StorageException(ErrorCategory.Configuration,
                 $"Файл «{name}» нельзя записывать или удалять в центре отчётов: программе разрешены только свои файлы ({string.Join(", ", HubDirectProtocol.ClientWritableSuffixes)}).",
                 $"Операция «{operation}», путь «{path}», центр {_baseUri}.");
     }
@@ -413,7 +413,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         }
         catch (JsonException ex)
         {
-            throw new StorageException(ErrorCategory.RemoteStorageError, "Центр отчётов прислал ответ, который программа не понимает: возможно, версии центра и программы не совпадают.", $"Операция «{operation}», путь «{path}», центр {_baseUri}. Ответ: {Shorten(payload)}. {ex.Message}", ex);
+            throw new StorageException(ErrorCategory.StorageFull, "Центр отчётов прислал ответ, который программа не понимает: возможно, версии центра и программы не совпадают.", $"Операция «{operation}», путь «{path}», центр {_baseUri}. Ответ: {Shorten(payload)}. {ex.Message}", ex);
         }
     }
 
@@ -479,13 +479,13 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         // than the generic server-error one.
         throw response.StatusCode switch
         {
-            HttpStatusCode.Unauthorized => new StorageException(ErrorCategory.AuthenticationFailed, "Центр отчётов не принял код подключения: код не подходит — возьмите новый в центре: Настройки → Хранилища.", technicalDetails),
-            HttpStatusCode.Forbidden => new StorageException(ErrorCategory.AuthenticationFailed, $"Центр отчётов {_target.Host} отказал: центр принимает программы только из локальной сети.{suffix}", technicalDetails),
-            HttpStatusCode.NotFound => new StorageException(ErrorCategory.RemoteStorageError, $"В центре отчётов нет файла «{path}».{suffix}", technicalDetails),
-            HttpStatusCode.RequestEntityTooLarge => new StorageException(ErrorCategory.RemoteStorageError, $"Центр отчётов не принял файл «{path}»: он слишком большой.{suffix}", technicalDetails),
-            HttpStatusCode.InsufficientStorage => new StorageException(ErrorCategory.RemoteStorageError, $"На компьютере центра отчётов {_target.Host} не хватает места для входящих файлов.{suffix}", technicalDetails),
-            _ when code >= 500 => new StorageException(ErrorCategory.RemoteUnavailable, $"Центр отчётов {_target.Host} ответил ошибкой {code} {response.ReasonPhrase}.{suffix}", technicalDetails),
-            _ => new StorageException(ErrorCategory.RemoteStorageError, $"Центр отчётов {_target.Host} вернул ошибку {code} {response.ReasonPhrase}.{suffix}", technicalDetails),
+            HttpStatusCode.Unauthorized => new StorageException(ErrorCategory.Authentication, "Центр отчётов не принял код подключения: код не подходит — возьмите новый в центре: Настройки → Хранилища.", technicalDetails),
+            HttpStatusCode.Forbidden => new StorageException(ErrorCategory.Authentication, $"Центр отчётов {_target.Host} отказал: центр принимает программы только из локальной сети.{suffix}", technicalDetails),
+            HttpStatusCode.NotFound => new StorageException(ErrorCategory.StorageFull, $"В центре отчётов нет файла «{path}».{suffix}", technicalDetails),
+            HttpStatusCode.RequestEntityTooLarge => new StorageException(ErrorCategory.StorageFull, $"Центр отчётов не принял файл «{path}»: он слишком большой.{suffix}", technicalDetails),
+            HttpStatusCode.InsufficientStorage => new StorageException(ErrorCategory.StorageFull, $"На компьютере центра отчётов {_target.Host} не хватает места для входящих файлов.{suffix}", technicalDetails),
+            _ when code >= 500 => new StorageException(ErrorCategory.Network, $"Центр отчётов {_target.Host} ответил ошибкой {code} {response.ReasonPhrase}.{suffix}", technicalDetails),
+            _ => new StorageException(ErrorCategory.StorageFull, $"Центр отчётов {_target.Host} вернул ошибку {code} {response.ReasonPhrase}.{suffix}", technicalDetails),
         };
     }
 
@@ -502,7 +502,7 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         // TLS or HTTP failure. Without it the user would get a generic connection message instead
         // of the advice to fetch a new code.
         if (_pinMismatch)
-            return new StorageException(ErrorCategory.ConfigurationError,
+            return new StorageException(ErrorCategory.Configuration,
                 $"Сертификат центра {endpoint} не совпадает с кодом подключения: это не тот центр или код устарел. Возьмите новый код в центре: Настройки → Хранилища → Приём напрямую.",
                 $"{details}. Отпечаток ключа предъявленного сертификата: {_presentedPin ?? "сертификат не предъявлен"}, " +
                 $"по коду ожидался {Convert.ToHexString(_pin)}. {ex.GetType().Name}: {ex.Message}", ex);
@@ -510,25 +510,25 @@ public sealed class HubDirectStorageProvider : IStorageProvider, IAsyncDisposabl
         return ex switch
         {
             OperationCanceledException or TimeoutException => new StorageException(
-                ErrorCategory.NetworkTimeout,
+                ErrorCategory.Timeout,
                 $"Центр отчётов {endpoint} не ответил за {RequestTimeout.TotalSeconds:0} с: проверьте, что компьютер центра включён и центр запущен.",
                 $"{details}. {ex.GetType().Name}: {ex.Message} {ex.InnerException?.Message}".Trim(), ex),
 
             // Несовпадение ключа распознано выше; здесь ошибка TLS означает, что рукопожатие не состоялось
             // (не то ПО на порту, шифрование не согласовано).
             HttpRequestException { InnerException: AuthenticationException } tls => new StorageException(
-                ErrorCategory.RemoteUnavailable,
+                ErrorCategory.Network,
                 $"Не удалось установить защищённое соединение с центром отчётов {endpoint}: на этом порту отвечает не приём центра или шифрование не согласовано.",
                 $"{details}. HttpRequestException ({tls.HttpRequestError}): {tls.Message} {tls.InnerException?.Message}", ex),
 
             HttpRequestException request => new StorageException(
-                ErrorCategory.RemoteUnavailable,
+                ErrorCategory.Network,
                 $"Не удалось подключиться к центру отчётов {endpoint}: проверьте адрес и порт, что центр запущен и приём напрямую включён, а брандмауэр компьютера центра пропускает этот порт.{(request.InnerException is SocketException socket ? $" ({socket.SocketErrorCode})" : string.Empty)}",
                 $"{details}. HttpRequestException ({request.HttpRequestError}): {request.Message} {request.InnerException?.Message}", ex),
 
-            IOException io => new StorageException(ErrorCategory.RemoteUnavailable, $"Соединение с центром отчётов {endpoint} прервано во время передачи данных.", $"{details}. {io.GetType().Name}: {io.Message}", ex),
+            IOException io => new StorageException(ErrorCategory.Network, $"Соединение с центром отчётов {endpoint} прервано во время передачи данных.", $"{details}. {io.GetType().Name}: {io.Message}", ex),
 
-            _ => new StorageException(ErrorCategory.UnexpectedError, $"При обмене с центром отчётов {endpoint} произошла непредвиденная ошибка.", $"{details}. {ex.GetType().Name}: {ex.Message}", ex),
+            _ => new StorageException(ErrorCategory.Unknown, $"При обмене с центром отчётов {endpoint} произошла непредвиденная ошибка.", $"{details}. {ex.GetType().Name}: {ex.Message}", ex),
         };
     }
 

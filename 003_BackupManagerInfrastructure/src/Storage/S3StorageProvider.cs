@@ -145,7 +145,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                     Success = false,
                     Steps = steps,
                     Summary = "Сервис принял объект, но его размер не совпал с отправленным.",
-                    ErrorCategory = ErrorCategory.Storage,
+                    ErrorCategory = ErrorCategory.StorageFull,
                 };
             }
             steps.Add(new StorageTestStep("Запись", true,
@@ -560,7 +560,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             when (ex.StatusCode == HttpStatusCode.Forbidden && _target.S3ObjectLockDays > 0)
         {
             throw new StorageException(
-                ErrorCategory.Storage,
+                ErrorCategory.StorageFull,
                 $"Копия «{RemotePath.GetFileName(target)}» защищена от удаления (Object Lock) — она удалится после конца срока защиты.",
                 $"Удаление «{target}» в бакете «{_bucket}» отклонено: {ex.ErrorCode}: {ex.Message}", ex);
         }
@@ -652,7 +652,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                     $"Бакета «{_bucket}» нет: проверьте имя бакета.",
                     $"{where}. {a.ErrorCode}: {a.Message}", ex),
             AmazonS3Exception a =>
-                new StorageException(ErrorCategory.Storage,
+                new StorageException(ErrorCategory.StorageFull,
                     "Сервис S3 вернул ошибку при выполнении команды.",
                     $"{where}. HTTP {(int)a.StatusCode} {a.ErrorCode}: {a.Message}", ex),
             HttpRequestException or AmazonClientException or IOException =>
@@ -663,7 +663,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                 new StorageException(ErrorCategory.Timeout,
                     "Сервис S3 не ответил в отведённое время.", $"{where}. {ex.GetType().Name}: {ex.Message}", ex),
             _ =>
-                new StorageException(ErrorCategory.Unexpected,
+                new StorageException(ErrorCategory.Unknown,
                     "При работе с хранилищем произошла непредвиденная ошибка.", $"{where}. {ex.GetType().Name}: {ex.Message}", ex),
         };
     }

@@ -70,7 +70,7 @@ public sealed class SftpStorageProvider : IStorageProvider
             // An encrypted key gets its own message because there is no field here to supply a
             // passphrase.
             var encrypted = ex is SshPassPhraseNullOrEmptyException;
-            throw new StorageException(ErrorCategory.Settings, encrypted
+            throw new StorageException(ErrorCategory.Configuration, encrypted
                 ? "Закрытый ключ SSH защищён паролем: снимите пароль с копии ключа (ssh-keygen -p -f ключ) или входите по паролю."
                 : $"Закрытый ключ SSH не прочитан: {ex.Message}. Нужен ключ OpenSSH или PEM без пароля.",
                 technicalDetails: $"SFTP {target.Host}:{target.Port}, пользователь {target.Username}: {ex.GetType().Name}: {ex.Message}",
@@ -117,7 +117,7 @@ public sealed class SftpStorageProvider : IStorageProvider
                     Subject = $"ключ SSH сервера {target.Host.Trim()}:{target.Port}",
                     SelfSigned = true
                 }
-                : throw new StorageException(ErrorCategory.Connection,
+                : throw new StorageException(ErrorCategory.Network,
                     "Сервер SFTP не предъявил ключ. Проверьте адрес и порт.",
                     $"Опрос ключа {target.Host}:{target.Port}: подключение завершилось без ключа сервера.");
         }
@@ -202,7 +202,7 @@ public sealed class SftpStorageProvider : IStorageProvider
                     Success = false,
                     Steps = steps,
                     Summary = "Сервер принял файл, но его размер не совпал с отправленным.",
-                    ErrorCategory = ErrorCategory.Storage
+                    ErrorCategory = ErrorCategory.StorageFull
                 };
             }
             steps.Add(new StorageTestStep("Запись", true, "проверочный файл загружен, проверен и удалён"));
@@ -460,22 +460,22 @@ public sealed class SftpStorageProvider : IStorageProvider
         {
             // Несовпавший ключ узнаётся ещё до авторизации: пароль этим серверу не передавался.
             SshConnectionException when _offeredFingerprint is not null && _target.SshHostKeyFingerprint != _offeredFingerprint =>
-                new StorageException(ErrorCategory.Settings,
+                new StorageException(ErrorCategory.Configuration,
                     $"Ключ сервера SFTP не разрешён в задании: {_offeredFingerprint}. Сверьте его с сервером и разрешите в настройках хранилища.",
                     $"{subject}. Сервер предъявил ключ {_offeredFingerprint}, в задании разрешён «{_target.SshHostKeyFingerprint ?? "никакой"}».", ex),
             SshAuthenticationException => new StorageException(ErrorCategory.Authentication,
                 "Сервер SFTP не принял имя или пароль.", $"{subject}. {ex.GetType().Name}: {ex.Message}", ex),
-            SftpPermissionDeniedException => new StorageException(ErrorCategory.Storage,
+            SftpPermissionDeniedException => new StorageException(ErrorCategory.StorageFull,
                 "Сервер отказал в доступе к файлу или каталогу.", $"{subject}. {ex.GetType().Name}: {ex.Message}", ex),
-            SftpPathNotFoundException => new StorageException(ErrorCategory.Storage,
+            SftpPathNotFoundException => new StorageException(ErrorCategory.StorageFull,
                 "Файл или каталог на сервере не найден.", $"{subject}. {ex.GetType().Name}: {ex.Message}", ex),
             SshOperationTimeoutException or TimeoutException => new StorageException(ErrorCategory.Timeout,
                 "Сервер не ответил в отведённое время.", $"{subject}. {ex.GetType().Name}: {ex.Message}", ex),
-            System.Net.Sockets.SocketException se => new StorageException(ErrorCategory.Connection,
+            System.Net.Sockets.SocketException se => new StorageException(ErrorCategory.Network,
                 "Не удалось подключиться к серверу: проверьте адрес, порт и доступность сети.",
                 $"{subject}. SocketException {se.SocketErrorCode}: {se.Message}", ex),
             // Потеря связи без несовпавшего ключа.
-            IOException or SshConnectionException => new StorageException(ErrorCategory.Connection,
+            IOException or SshConnectionException => new StorageException(ErrorCategory.Network,
                 "Соединение с сервером прервано во время передачи данных.",
                 $"{subject}. {ex.GetType().Name}: {ex.Message}{(ex.InnerException is { } inner ? $" → {inner.GetType().Name}: {inner.Message}" : string.Empty)}", ex),
             _ => new StorageException(ErrorCategory.Unknown,

@@ -272,7 +272,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
                     Success = false,
                     Steps = steps,
                     Summary = "Сервер принял файл, но его размер не совпал с отправленным.",
-                    ErrorCategory = ErrorCategory.DestinationConsistency
+                    ErrorCategory = ErrorCategory.StorageFull
                 };
             }
             steps.Add(new StorageTestStep("Запись", true, "проверочный файл загружен, проверен и удалён"));
@@ -707,15 +707,15 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
                     ? "Для Яндекс.Диска нужен пароль приложения из настроек Яндекс ID, а не пароль от почты. "
                     : string.Empty)
                 + $"Ответ сервера: {(int)response.StatusCode} {response.ReasonPhrase}", technical),
-            HttpStatusCode.NotFound => new StorageException(ErrorCategory.DestinationConsistency,
+            HttpStatusCode.NotFound => new StorageException(ErrorCategory.StorageFull,
                 $"Сервер сообщил, что путь «{path}» не найден.", technical),
-            HttpStatusCode.InsufficientStorage => new StorageException(ErrorCategory.DestinationConsistency,
+            HttpStatusCode.InsufficientStorage => new StorageException(ErrorCategory.StorageFull,
                 "На сервере недостаточно места для резервной копии.", technical),
-            HttpStatusCode.Conflict => new StorageException(ErrorCategory.DestinationConsistency,
+            HttpStatusCode.Conflict => new StorageException(ErrorCategory.StorageFull,
                 $"Сервер отказал: родительский каталог для «{path}» отсутствует.", technical),
-            _ when (int)response.StatusCode >= 500 => new StorageException(ErrorCategory.Transient,
+            _ when (int)response.StatusCode >= 500 => new StorageException(ErrorCategory.Network,
                 $"Сервер {_baseUri.Host} ответил ошибкой {(int)response.StatusCode} {response.ReasonPhrase}: возможно, он перегружен или временно недоступен.", technical),
-            _ => new StorageException(ErrorCategory.DestinationConsistency,
+            _ => new StorageException(ErrorCategory.StorageFull,
                 $"Сервер {_baseUri.Host} вернул ошибку {(int)response.StatusCode} {response.ReasonPhrase}.", technical)
         };
     }
@@ -738,10 +738,10 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
         {
             TaskCanceledException or TimeoutException => new StorageException(ErrorCategory.Timeout,
                 $"Сервер {_baseUri.Host} не ответил в отведённое время.", $"{technical}. {ex.GetType().Name}: {ex.Message}", ex),
-            HttpRequestException e => new StorageException(ErrorCategory.Transient,
+            HttpRequestException e => new StorageException(ErrorCategory.Network,
                 $"Не удалось подключиться к {_baseUri.Host}: проверьте адрес и доступность сети. {e.Message}",
                 $"{technical}. HttpRequestException ({e.HttpRequestError}): {e.Message} {e.InnerException?.Message}", ex),
-            IOException e2 => new StorageException(ErrorCategory.Transient,
+            IOException e2 => new StorageException(ErrorCategory.Network,
                 "Соединение с сервером прервано во время передачи данных.", $"{technical}. {e2.GetType().Name}: {e2.Message}", ex),
             _ => new StorageException(ErrorCategory.Unknown,
                 "При работе с хранилищем произошла непредвиденная ошибка.", $"{technical}. {ex.GetType().Name}: {ex.Message}", ex)

@@ -228,7 +228,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         if (code is ErrorBadNetPath or ErrorBadNetName or ErrorBadDevice or ErrorNoNetOrBadPath)
         {
             return new StorageException(
-                ErrorCategory.NotFound,
+                ErrorCategory.Network,
                 $"Не найден сервер или папка «{shareRoot}». Проверьте адрес и что сервер включён.",
                 detail);
         }
@@ -236,7 +236,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         if (code is ErrorNoNetwork or ErrorUnreachable)
         {
             return new StorageException(
-                ErrorCategory.NotFound,
+                ErrorCategory.Network,
                 $"Нет связи с сервером папки «{shareRoot}». Проверьте сеть и что сервер включён.",
                 detail);
         }
@@ -245,7 +245,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         {
             // Windows допускает к одному серверу только одни учётные данные.
             return new StorageException(
-                ErrorCategory.Invalid,
+                ErrorCategory.Configuration,
                 "К серверу папки «" + shareRoot + "» уже подключено под другим логином. Укажите во всех " +
                 "заданиях для этого сервера одного пользователя.",
                 detail);
@@ -257,7 +257,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         {
             // Without a username none of the rejection codes can be about a named account.
             return new StorageException(
-                ErrorCategory.PermissionDenied,
+                ErrorCategory.Authentication,
                 NoLoginMessage(shareRoot),
                 detail);
         }
@@ -265,7 +265,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         if (wrongPassword)
         {
             return new StorageException(
-                ErrorCategory.PermissionDenied,
+                ErrorCategory.Authentication,
                 $"Неверный логин или пароль пользователя «{username}» для папки «{shareRoot}». " +
                 "Исправьте их в настройках хранилища.",
                 detail);
@@ -274,7 +274,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         if (noAccess)
         {
             return new StorageException(
-                ErrorCategory.PermissionDenied,
+                ErrorCategory.Authentication,
                 $"Пользователю «{username}» нет доступа к папке «{shareRoot}». Проверьте на сервере " +
                 "его права на эту папку и доступ по SMB.",
                 detail);
@@ -283,7 +283,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
         if (accountRejected)
         {
             return new StorageException(
-                ErrorCategory.PermissionDenied,
+                ErrorCategory.Authentication,
                 $"Сервер не принял вход пользователя «{username}» в папку «{shareRoot}». " +
                 "Проверьте, что он включён на сервере и ему разрешён доступ по SMB.",
                 detail);
@@ -291,7 +291,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
 
         // Any other code falls back to NotFound, with the system text kept in the detail.
         return new StorageException(
-            ErrorCategory.NotFound,
+            ErrorCategory.Network,
             $"Папка «{shareRoot}» не открылась. Проверьте адрес, логин и пароль.",
             detail);
     }

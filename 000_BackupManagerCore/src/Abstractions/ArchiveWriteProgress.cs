@@ -1,0 +1,3 @@
+namespace BackupManager.Core.Abstractions;
+
+public sealed record ArchiveWriteProgress(long FilesProcessed, long BytesProcessed, string? CurrentFile);

@@ -1,0 +1,11 @@
+namespace BackupManager.Core.Abstractions;
+
+public interface IJobStateStore
+{
+    /// <summary>null — состояние задания ещё не сохранялось.</summary>
+    Task<JobRuntimeState?> GetAsync(Guid jobId, CancellationToken cancellationToken);
+
+    Task SaveAsync(JobRuntimeState state, CancellationToken cancellationToken);
+
+    Task<IReadOnlyList<JobRuntimeState>> GetAllAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,10 @@
+using BackupManager.Core.Model;
+
+namespace BackupManager.Core.Abstractions;
+
+public interface ISettingsRepository
+{
+    Task<AppSettings> GetAsync(CancellationToken cancellationToken);
+
+    Task SaveAsync(AppSettings settings, CancellationToken cancellationToken);
+}

@@ -1,0 +1,3 @@
+namespace BackupManager.Core.Abstractions;
+
+public sealed record ProcessRunResult(int ExitCode, bool TimedOut);

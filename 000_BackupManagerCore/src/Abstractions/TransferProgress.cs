@@ -1,0 +1,3 @@
+namespace BackupManager.Core.Abstractions;
+
+public sealed record TransferProgress(long BytesTransferred, long TotalBytes);

@@ -1,0 +1,7 @@
+namespace BackupManager.Core.Ipc;
+
+public enum ActiveOperationKind
+{
+    Backup,
+    Restore
+}

@@ -1,0 +1,4 @@
+namespace BackupManager.Core.Ipc;
+
+/// <summary>Файл в папке хранилища.</summary>
+public sealed record StorageFileEntry(string Name, long SizeBytes, DateTimeOffset? ModifiedUtc);

@@ -1,0 +1,9 @@
+namespace BackupManager.Core.Model;
+
+public enum ArchiveCompressionLevel
+{
+    Optimal,
+    Fastest,
+    NoCompression,
+    SmallestSize
+}

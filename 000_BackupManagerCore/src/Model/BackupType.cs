@@ -1,0 +1,8 @@
+namespace BackupManager.Core.Model;
+
+public enum BackupType
+{
+    Full,
+    Incremental,
+    Differential
+}

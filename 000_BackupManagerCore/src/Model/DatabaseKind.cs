@@ -1,0 +1,7 @@
+namespace BackupManager.Core.Model;
+
+public enum DatabaseKind
+{
+    MsSql,
+    PostgreSql
+}

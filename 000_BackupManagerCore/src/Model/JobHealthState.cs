@@ -1,0 +1,10 @@
+namespace BackupManager.Core.Model;
+
+public enum JobHealthState
+{
+    Ok,
+    Disabled,
+    Running,
+    Overdue,
+    Problem
+}

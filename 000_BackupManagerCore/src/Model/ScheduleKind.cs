@@ -1,0 +1,12 @@
+namespace BackupManager.Core.Model;
+
+public enum ScheduleKind
+{
+    Manual,
+    Daily,
+    Weekly,
+    Monthly,
+    EveryNHoursMinutes,
+    EveryNDays,
+    EveryNMonths
+}

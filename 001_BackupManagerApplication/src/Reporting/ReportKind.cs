@@ -1,0 +1,10 @@
+namespace BackupManager.Application.Reporting;
+
+/// <summary>О чём отчёт центру.</summary>
+public enum ReportKind
+{
+    Backup,
+    MissedExecution,
+    Restore,
+    SystemAlert
+}
