@@ -14,7 +14,9 @@ using BackupManager.Application.Updates;
 using BackupManager.Application.Watchdog;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Ipc;
+using BackupManager.Core;
 using BackupManager.Core.Licensing;
+using BackupManager.Core.Updates;
 using BackupManager.Databases;
 using BackupManager.Infrastructure.Archive;
 using BackupManager.Infrastructure.Configuration;
@@ -136,6 +138,7 @@ public static class ServiceComposition
             CurrentVersion = version,
             StateFile = Path.Combine(paths.StateDirectory, "update-state.json"),
             DownloadDirectory = Path.Combine(paths.StateDirectory, "updates", "download"),
+            ManifestAddress = configuration["UpdateManifestUrl"],
         });
         services.AddSingleton<IUpdateSource, HttpUpdateSource>();
         services.AddSingleton<IInstallerLauncher, InstallerLauncher>();

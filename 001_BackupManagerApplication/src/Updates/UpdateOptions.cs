@@ -18,9 +18,11 @@ public sealed record UpdateOptions
     public TimeSpan WindowsCloseTimeout { get; init; } = TimeSpan.FromSeconds(60);
     public TimeSpan InstallerExitTimeout { get; init; } = TimeSpan.FromMinutes(30);
     public bool InformationOnly { get; init; }
+    /// <summary>Адрес манифеста из конфигурации службы; пусто — адрес на сайте продукта.</summary>
+    public string? ManifestAddress { get; init; }
     /// <summary>
     /// Builds a new Uri on every read from the manifest address for Product, so it always follows
     /// the current Product value.
     /// </summary>
-    public Uri ManifestUrl => new(DralaRexSite.UpdateManifestFor(Product));
+    public Uri ManifestUrl => new(string.IsNullOrWhiteSpace(ManifestAddress) ? DralaRexSite.UpdateManifestFor(Product) : ManifestAddress);
 }

@@ -1,0 +1,42 @@
+using BackupManager.Infrastructure.Ipc;
+using BackupManager.Service;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace BackupManager.Tests.Service;
+
+/// <summary>The service's own host on a temporary data root, and a window's client connected over the pipe.</summary>
+public sealed class ServiceFixture : IAsyncLifetime
+{
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "bm-service-" + Guid.NewGuid().ToString("N"));
+    public IHost Host { get; private set; } = null!;
+    public BackupManagerServiceClient Client { get; } = new(NullLogger<BackupManagerServiceClient>.Instance);
+
+    public T Get<T>() where T : notnull => Host.Services.GetRequiredService<T>();
+
+    public async Task InitializeAsync()
+    {
+        Host = ServiceHost.Build([
+            $"--DataRoot={Root}",
+            $"--LicenseServiceUrl={TestServers.Get("BM_LICENSE_URL")}",
+            "--UpdateManifestUrl=http://127.0.0.1:9/updates/dralarex.json",
+        ]);
+        await Host.StartAsync();
+        Assert.True(await Client.ConnectAsync(TimeSpan.FromSeconds(10), CancellationToken.None));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Client.DisposeAsync();
+        await Host.StopAsync();
+        Host.Dispose();
+        Directory.Delete(Root, recursive: true);
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>
+{
+    public const string Name = "service";
+}
