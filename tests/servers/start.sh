@@ -104,6 +104,16 @@ if ! up "$s3_port"; then
   wait_port "$s3_port" S3
 fi
 
+# 1C stand-in (stubs/1cv8), in a folder the trusted-path rule accepts.
+install -D -m 755 "$here/../../stubs/1cv8/1cv8" /opt/bm-stubs/1cv8/1cv8
+
+# Update site stand-in (stubs/update-site): the signed manifest and the stand-in installer.
+site_port=${BM_UPDATE_SITE_URL#http://127.0.0.1:}; site_port=${site_port%%/*}
+if ! up "$site_port"; then
+  nohup /usr/bin/python3 "$here/../../stubs/update-site/server.py" "$BM_UPDATE_KEY" "$site_port" > "$state/update-site.log" 2>&1 &
+  wait_port "$site_port" "update site"
+fi
+
 # PostgreSQL
 [ -f "$here/postgres.sh" ] && bash "$here/postgres.sh"
 echo "test servers up (servers.env)"

@@ -7,7 +7,7 @@ namespace BackupManager.Infrastructure.Updates;
 public sealed class InstallerLauncher : IInstallerLauncher
 {
     /// <inheritdoc />
-    public string? UnsupportedReason => OperatingSystem.IsWindows()
+    public string? UnsupportedReason => OperatingSystem.IsWindows() || OperatingSystem.IsLinux()
         ? null
         : "установщик программы — для Windows, а служба работает в другой ОС";
 
@@ -18,6 +18,9 @@ public sealed class InstallerLauncher : IInstallerLauncher
         {
             throw new UpdateException($"Установщик не запущен: {reason}.", null);
         }
+        if (!OperatingSystem.IsWindows())
+            // Скачанный файл приходит без права на запуск.
+            File.SetUnixFileMode(installerPath, File.GetUnixFileMode(installerPath) | UnixFileMode.UserExecute);
         var process = Process.Start(new ProcessStartInfo(installerPath, arguments)
         {
             UseShellExecute = false,
