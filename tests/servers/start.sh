@@ -16,7 +16,8 @@ wait_port() {
 need=()
 for p in openssh-server:/usr/sbin/sshd sshpass:/usr/bin/sshpass apache2:/usr/sbin/apache2 \
          apache2-utils:/usr/bin/htpasswd python3-pyftpdlib:/usr/lib/python3/dist-packages/pyftpdlib \
-         python3-openssl:/usr/lib/python3/dist-packages/OpenSSL openssl:/usr/bin/openssl npm:/usr/bin/npm; do
+         python3-openssl:/usr/lib/python3/dist-packages/OpenSSL openssl:/usr/bin/openssl npm:/usr/bin/npm \
+         python3-cryptography:/usr/lib/python3/dist-packages/cryptography; do
   [ -e "${p#*:}" ] || need+=("${p%%:*}")
 done
 if [ ${#need[@]} -gt 0 ]; then
@@ -99,6 +100,8 @@ s3_port=${BM_S3_URL##*:}
 if ! up "$s3_port"; then
   [ -x "$state/npm/node_modules/.bin/s3rver" ] ||
     npm install --no-audit --no-fund --silent --prefix "$state/npm" s3rver@3.7.1 >/dev/null
+  # s3rver 3.7.1 leaves "%2F" of x-amz-copy-source undecoded (decodeURI): CopyObject from the AWS SDK fails.
+  sed -i 's/decodeURI(ctx.headers/decodeURIComponent(ctx.headers/' "$state/npm/node_modules/s3rver/lib/controllers/object.js"
   nohup node "$state/npm/node_modules/.bin/s3rver" -d "$state/s3" -a 127.0.0.1 -p "$s3_port" -s \
     --configure-bucket "$BM_S3_BUCKET" > "$state/s3.log" 2>&1 &
   wait_port "$s3_port" S3
@@ -112,6 +115,13 @@ site_port=${BM_UPDATE_SITE_URL#http://127.0.0.1:}; site_port=${site_port%%/*}
 if ! up "$site_port"; then
   nohup /usr/bin/python3 "$here/../../stubs/update-site/server.py" "$BM_UPDATE_KEY" "$site_port" > "$state/update-site.log" 2>&1 &
   wait_port "$site_port" "update site"
+fi
+
+# Licence service stand-in (stubs/license-service): refuses every request.
+lic_port=${BM_LICENSE_URL#http://127.0.0.1:}; lic_port=${lic_port%%/*}
+if ! up "$lic_port"; then
+  nohup /usr/bin/python3 "$here/../../stubs/license-service/server.py" "$lic_port" > "$state/license-service.log" 2>&1 &
+  wait_port "$lic_port" "licence service"
 fi
 
 # PostgreSQL

@@ -578,7 +578,7 @@ public sealed class BackupEngine
         var skipped = context.SkippedFiles.Select(s => s.Split(" — ", 2)[0])
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var archived = context.ArchivedFiles
-            .Where(f => skipped.Count == 0 || !skipped.Any(path => path.EndsWith(f.ArchivePath, StringComparison.OrdinalIgnoreCase)))
+            .Where(f => skipped.Count == 0 || !skipped.Any(path => path.Replace('\\', '/').EndsWith(f.ArchivePath, StringComparison.OrdinalIgnoreCase)))
             .ToList();
 
         //  A failure on this local file must not fail a successful run: the

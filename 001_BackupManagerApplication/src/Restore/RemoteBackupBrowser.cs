@@ -184,7 +184,7 @@ public sealed class RemoteBackupBrowser
                     SizeBytes = file.SizeBytes,
                     ModifiedUtc = file.ModifiedUtc,
                     CreatedAt = metadata?.CreatedAtUtc
-                                ?? new DateTimeOffset(parsed.LocalTimestamp, TimeSpan.Zero).ToOffset(TimeSpan.Zero),
+                                ?? new DateTimeOffset(parsed.LocalTimestamp).ToOffset(TimeSpan.Zero),
                     BackupType = metadata?.BackupType ?? parsed.Type,
                     JobName = metadata?.JobName ?? parsed.JobName,
                     JobId = metadata?.JobId ?? TryParseJobIdFromDirectory(directory, root),
@@ -266,7 +266,7 @@ public sealed class RemoteBackupBrowser
                 SizeBytes = archive.File.SizeBytes,
                 ModifiedUtc = archive.File.ModifiedUtc,
                 CreatedAt = metadata?.CreatedAtUtc
-                            ?? new DateTimeOffset(archive.Parsed.LocalTimestamp, TimeSpan.Zero).ToOffset(TimeSpan.Zero),
+                            ?? new DateTimeOffset(archive.Parsed.LocalTimestamp).ToOffset(TimeSpan.Zero),
                 BackupType = metadata?.BackupType ?? archive.Parsed.Type,
                 JobName = metadata?.JobName ?? archive.Parsed.JobName,
                 JobId = job.Id,

@@ -26,6 +26,7 @@ public sealed class ReportHubFixture : IAsyncLifetime
     public int Port { get; private set; }
     public string Code { get; private set; } = string.Empty;
     public string Thumbprint { get; private set; } = string.Empty;
+    private readonly System.Text.StringBuilder _errors = new();
     private Process? _hub;
 
     public StorageTarget Target => new() { Kind = StorageKind.Hub, Host = "127.0.0.1", Port = Port, RemoteRootPath = "/", PasswordSecretId = CodeSecretId };
@@ -39,9 +40,12 @@ public sealed class ReportHubFixture : IAsyncLifetime
             RedirectStandardOutput = true, RedirectStandardError = true,
         })!;
         _hub.OutputDataReceived += (_, _) => { };
+        _hub.ErrorDataReceived += (_, e) => { lock (_errors) _errors.AppendLine(e.Data); };
         _hub.BeginOutputReadLine();
+        _hub.BeginErrorReadLine();
         await WaitForAsync(() => File.Exists(Path.Combine(State, "port")) || _hub.HasExited, "the hub's start");
-        Assert.False(_hub.HasExited, await _hub.StandardError.ReadToEndAsync());
+        if (_hub.HasExited)
+            Assert.Fail("the hub stopped: " + _errors);
         Port = int.Parse(File.ReadAllText(Path.Combine(State, "port")));
         Code = File.ReadAllText(Path.Combine(State, "connection-code.txt")).Trim();
         Thumbprint = File.ReadAllText(Path.Combine(State, "hub-ca.thumbprint")).Trim();

@@ -32,18 +32,19 @@ public sealed class ServiceRunTests(ServiceFixture service)
         var operation = await WaitForAsync(async () => (await Client.GetActiveOperationsAsync(None))
             .FirstOrDefault(o => o.Title == job.Name && o.Steps.Count > 0));
         Assert.Equal(ActiveOperationKind.Backup, operation.Kind);
-        var full = await FinishedRunAsync(job.Id, operation.OperationId);
+        var full = await FinishedRunAsync(job.Id, r => r.RunId == operation.OperationId);
         Assert.Equal(BackupStatus.Success, full.Status);
         Assert.Equal(BackupType.Full, full.BackupType);
         var fullArchive = Assert.Single(Directory.GetFiles(storage, full.ArchiveFileName!, SearchOption.AllDirectories));
-        var log = await Client.GetRunLogAsync(full.RunId, 500, None);
-        Assert.Contains(log, line => line.Contains(job.Name));
 
-        // Второй запуск — копия изменений.
+        // Второй запуск — копия изменений; журнал первого запуска — только его строки.
         File.WriteAllText(Path.Combine(source, "a.txt"), "вторая версия");
         File.WriteAllText(Path.Combine(source, "c.txt"), "новый файл");
         var incremental = await RunAsync(job.Id);
         Assert.Equal((BackupStatus.Success, BackupType.Incremental), (incremental.Status, incremental.BackupType));
+        var log = await Client.GetRunLogAsync(full.RunId, 500, None);
+        Assert.Contains(log, line => line.Contains(full.RunId.ToString()));
+        Assert.DoesNotContain(log, line => line.Contains(incremental.RunId.ToString()));
 
         // Список копий, проверка последней, восстановление цепочки в новую папку.
         var backups = await Client.ListRemoteBackupsAsync(job.Id, 0, None);
@@ -68,7 +69,7 @@ public sealed class ServiceRunTests(ServiceFixture service)
             .FirstOrDefault(o => o.Title == job.Name && o.Steps.Count > 0));
         Assert.False((await Client.RunJobAsync(job.Id, None)).Started);
         Assert.True(await Client.CancelAsync(running.OperationId, None));
-        Assert.Equal(BackupStatus.Cancelled, (await FinishedRunAsync(job.Id, running.OperationId)).Status);
+        Assert.Equal(BackupStatus.Cancelled, (await FinishedRunAsync(job.Id, r => r.RunId == running.OperationId)).Status);
         await WaitForAsync(async () => (await Client.GetActiveOperationsAsync(None)).Count == 0 ? "" : null);
         Assert.False(await Client.CancelAsync(running.OperationId, None));
         await ClearJobsAsync();
@@ -136,20 +137,28 @@ public sealed class ServiceRunTests(ServiceFixture service)
         };
         var runMissed = Scheduled("Догоняющее", true);
         var skipMissed = Scheduled("Пропускающее", false);
-        await Client.SaveJobAsync(runMissed, None);
-        await Client.SaveJobAsync(skipMissed, None);
+        var interrupted = Scheduled("Прерванное", false);
+        foreach (var job in new[] { runMissed, skipMissed, interrupted })
+            await Client.SaveJobAsync(job, None);
         var settings = await Client.GetSettingsAsync(None);
         await Client.SaveSettingsAsync(settings with { Scheduler = settings.Scheduler with { TickInterval = TimeSpan.FromSeconds(1) } }, None);
 
-        // Пока служба стояла, время запуска прошло: при старте одно задание копирует, другое только отмечает пропуск.
+        // Пока служба стояла, время запуска прошло: при старте одно задание копирует, другое только отмечает пропуск;
+        // плановый запуск, оборванный остановкой, отмечается неудачным и досдаётся.
         var before = now.UtcDateTime.AddMinutes(-5);
+        var broken = new BackupRunRecord { RunId = Guid.NewGuid(), JobId = interrupted.Id, StartedAtUtc = before, ScheduledForUtc = before, Status = BackupStatus.Running };
         await service.RestartAsync(async services =>
         {
             var states = services.GetRequiredService<IJobStateStore>();
             foreach (var job in new[] { runMissed, skipMissed })
                 await states.SaveAsync(new JobRuntimeState { JobId = job.Id, ScheduleProcessedUpToUtc = before }, None);
+            await services.GetRequiredService<IHistoryStore>().SaveBackupRunAsync(broken, None);
         });
-        var caughtUp = await FinishedRunAsync(runMissed.Id, null);
+        var retried = await FinishedRunAsync(interrupted.Id, r => r.RunId != broken.RunId);
+        Assert.Equal(BackupStatus.Success, retried.Status);
+        var marked = (await Client.GetBackupHistoryAsync(interrupted.Id, 10, None)).Single(r => r.RunId == broken.RunId);
+        Assert.Equal((BackupStatus.Failed, ErrorCategory.Cancelled), (marked.Status, marked.ErrorCategory));
+        var caughtUp = await FinishedRunAsync(runMissed.Id);
         Assert.Equal(BackupStatus.Success, caughtUp.Status);
         Assert.NotNull(caughtUp.ScheduledForUtc);
         var skipped = await service.Get<IJobStateStore>().GetAsync(skipMissed.Id, None);
@@ -161,11 +170,12 @@ public sealed class ServiceRunTests(ServiceFixture service)
         var due = Scheduled("Плановое", false);
         await service.Get<IJobStateStore>().SaveAsync(new JobRuntimeState { JobId = due.Id, ScheduleProcessedUpToUtc = before }, None);
         await Client.SaveJobAsync(due, None);
-        var ticked = await FinishedRunAsync(due.Id, null);
+        var ticked = await FinishedRunAsync(due.Id);
         Assert.Equal((BackupStatus.Success, caughtUp.ScheduledForUtc), (ticked.Status, ticked.ScheduledForUtc));
         Assert.Equal(caughtUp.ScheduledForUtc, (await service.Get<IJobStateStore>().GetAsync(due.Id, None))!.LastScheduledRunUtc);
         Assert.NotNull(service.Get<SchedulerEngine>().GetNextRun(due));
         await Client.SaveSettingsAsync(settings, None);
+        File.WriteAllLines("/tmp/bm-errs.txt", (await Client.GetRecentLogAsync(20000, None)).Where(l => l.Contains("[ERR]") || l.Contains("[WRN]") || l.Contains("Exception")));
         await ClearJobsAsync();
     }
 
@@ -197,10 +207,10 @@ public sealed class ServiceRunTests(ServiceFixture service)
         }
     }
 
-    /// <summary>Законченный запуск задания: с этим id или, без id, первый законченный.</summary>
-    private Task<BackupRunRecord> FinishedRunAsync(Guid jobId, Guid? runId) => WaitForAsync(async () =>
+    /// <summary>Законченный запуск задания, какой подходит (по умолчанию любой).</summary>
+    private Task<BackupRunRecord> FinishedRunAsync(Guid jobId, Func<BackupRunRecord, bool>? which = null) => WaitForAsync(async () =>
         (await Client.GetBackupHistoryAsync(jobId, 50, None)).FirstOrDefault(r =>
-            (runId is null || r.RunId == runId) && r.Status is not (BackupStatus.Running or BackupStatus.Queued)));
+            (which?.Invoke(r) ?? true) && r.Status is not (BackupStatus.Running or BackupStatus.Queued)));
 
     private async Task<BackupRunRecord> RunAsync(Guid jobId)
     {

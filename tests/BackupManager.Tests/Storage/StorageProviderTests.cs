@@ -86,7 +86,7 @@ public sealed class StorageProviderTests : IDisposable
         var target = new StorageTarget
         {
             Kind = kind, Host = kind == StorageKind.WebDav ? $"http://127.0.0.1:{port}/dav/" : "127.0.0.1", Port = port,
-            Username = "nobody", SshHostKeyFingerprint = "SHA256:none", ConnectTimeout = TimeSpan.FromSeconds(5)
+            Username = "nobody", ConnectTimeout = TimeSpan.FromSeconds(5)
         };
         await using var provider = await _factory.CreateAsync(target, None);
 
