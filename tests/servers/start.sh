@@ -102,7 +102,8 @@ if ! up "$s3_port"; then
     npm install --no-audit --no-fund --silent --prefix "$state/npm" s3rver@3.7.1 >/dev/null
   # s3rver 3.7.1 leaves "%2F" of x-amz-copy-source undecoded (decodeURI): CopyObject from the AWS SDK fails.
   sed -i 's/decodeURI(ctx.headers/decodeURIComponent(ctx.headers/' "$state/npm/node_modules/s3rver/lib/controllers/object.js"
-  nohup node "$state/npm/node_modules/.bin/s3rver" -d "$state/s3" -a 127.0.0.1 -p "$s3_port" -s \
+  # Its continuation tokens use DES, which OpenSSL 3 offers only through the legacy provider.
+  nohup node --openssl-legacy-provider "$state/npm/node_modules/.bin/s3rver" -d "$state/s3" -a 127.0.0.1 -p "$s3_port" -s \
     --configure-bucket "$BM_S3_BUCKET" > "$state/s3.log" 2>&1 &
   wait_port "$s3_port" S3
 fi

@@ -118,7 +118,9 @@ public sealed class ReportHubTests(ReportHubFixture hub)
         var blocked = await coordinator.RunAsync(FilesJob(machine, "Закрытый клиент", "ООО Закрыто"), new BackupRunRequest(), null, None);
         Assert.False(blocked.Started);
         Assert.Equal(BackupStartRefusal.ClientBlocked, blocked.Refusal);
-        var open = await coordinator.RunAsync(FilesJob(machine, "Открытый клиент", "ООО Открыто"), new BackupRunRequest(), null, None);
+        var openJob = FilesJob(machine, "Открытый клиент", "ООО Открыто");
+        await machine.Get<IJobRepository>().SaveAsync(openJob, None);
+        var open = await coordinator.RunAsync(openJob, new BackupRunRequest(), null, None);
         Assert.True(open.Started, open.Refusal.ToString());
 
         // The list was accepted whole (clients and signed machines) and the hub's certificate pinned.

@@ -175,7 +175,6 @@ public sealed class ServiceRunTests(ServiceFixture service)
         Assert.Equal(caughtUp.ScheduledForUtc, (await service.Get<IJobStateStore>().GetAsync(due.Id, None))!.LastScheduledRunUtc);
         Assert.NotNull(service.Get<SchedulerEngine>().GetNextRun(due));
         await Client.SaveSettingsAsync(settings, None);
-        File.WriteAllLines("/tmp/bm-errs.txt", (await Client.GetRecentLogAsync(20000, None)).Where(l => l.Contains("[ERR]") || l.Contains("[WRN]") || l.Contains("Exception")));
         await ClearJobsAsync();
     }
 
