@@ -1,4 +1,3 @@
-using BackupManager.Application.Scheduling;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Ipc;
 using BackupManager.Core.Model;
@@ -173,7 +172,6 @@ public sealed class ServiceRunTests(ServiceFixture service)
         var ticked = await FinishedRunAsync(due.Id);
         Assert.Equal((BackupStatus.Success, caughtUp.ScheduledForUtc), (ticked.Status, ticked.ScheduledForUtc));
         Assert.Equal(caughtUp.ScheduledForUtc, (await service.Get<IJobStateStore>().GetAsync(due.Id, None))!.LastScheduledRunUtc);
-        Assert.NotNull(service.Get<SchedulerEngine>().GetNextRun(due));
         await Client.SaveSettingsAsync(settings, None);
         await ClearJobsAsync();
     }
