@@ -26,7 +26,7 @@ internal sealed record PostgreSqlTools(string PgDump, string PgRestore)
             var problem = TrustedToolPath.Problem(toolsDirectory, "Папка pg_dump");
             if (problem is not null)
                 throw new ConfigurationException(problem,
-                    "Database.ToolsDirectory = «" + toolsDirectory + "» — не в Program Files.");
+                    "Database.ToolsDirectory = «" + toolsDirectory + "».");
             candidates.Add(toolsDirectory.Trim());
         }
         else

@@ -6,7 +6,5 @@ public interface IAlertStateStore
 
     Task SaveAsync(AlertRecord record, CancellationToken cancellationToken);
 
-    Task DeleteAsync(string alertKey, CancellationToken cancellationToken);
-
     Task<IReadOnlyList<AlertRecord>> GetAllAsync(CancellationToken cancellationToken);
 }

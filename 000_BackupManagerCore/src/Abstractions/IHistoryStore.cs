@@ -5,11 +5,7 @@ namespace BackupManager.Core.Abstractions;
 /// <summary>История копирований и восстановлений.</summary>
 public interface IHistoryStore
 {
-    Task InitializeAsync(CancellationToken cancellationToken);
-
     Task SaveBackupRunAsync(BackupRunRecord record, CancellationToken cancellationToken);
-
-    Task<BackupRunRecord?> GetBackupRunAsync(Guid runId, CancellationToken cancellationToken);
 
     Task<IReadOnlyList<BackupRunRecord>> GetBackupRunsAsync(Guid? jobId, int limit, CancellationToken cancellationToken);
 

@@ -6,6 +6,4 @@ public interface IJobStateStore
     Task<JobRuntimeState?> GetAsync(Guid jobId, CancellationToken cancellationToken);
 
     Task SaveAsync(JobRuntimeState state, CancellationToken cancellationToken);
-
-    Task<IReadOnlyList<JobRuntimeState>> GetAllAsync(CancellationToken cancellationToken);
 }

@@ -9,6 +9,4 @@ public interface ISecretStore
     Task SetAsync(string secretId, string secretValue, CancellationToken cancellationToken);
 
     Task DeleteAsync(string secretId, CancellationToken cancellationToken);
-
-    Task<bool> ExistsAsync(string secretId, CancellationToken cancellationToken);
 }

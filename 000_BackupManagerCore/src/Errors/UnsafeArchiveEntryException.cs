@@ -8,7 +8,5 @@ public sealed class UnsafeArchiveEntryException(string entryName, string destina
         $"Архив содержит недопустимый путь «{entryName}»: восстановление остановлено.",
         $"Запись «{entryName}» выходит за пределы папки «{destination}».")
 {
-    public string EntryName { get; } = entryName;
-
     public override bool IsRetryable => false;
 }

@@ -8,7 +8,4 @@ public interface ILicenseOnlineService
 
     /// <exception cref="LicenseOnlineException">Сервис не ответил или отказал.</exception>
     Task<OnlineKeyAnswer> FindPaidKeyAsync(SiteProduct product, string code, string appVersion, CancellationToken cancellationToken);
-
-    /// <exception cref="LicenseOnlineException">Сервис не ответил или отказал.</exception>
-    Task<HubCheckinAnswer> CheckinAsync(string centerCode, string licenseNumber, string token, string appVersion, CancellationToken cancellationToken);
 }

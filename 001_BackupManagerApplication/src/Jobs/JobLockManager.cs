@@ -183,7 +183,7 @@ public sealed class JobLockManager : IDisposable
 
         public void Dispose()
         {
-            if (_released)
+            if (_released || _owner._disposed)
             {
                 return;
             }

@@ -151,7 +151,7 @@ public sealed class CrashRecoveryService
     private async Task<int> CleanupStaleUploadsAsync(IReadOnlyList<BackupJob> jobs, ICollection<string> warnings, CancellationToken cancellationToken)
     {
         var total = 0;
-        foreach (var job in jobs.Where(j => j.Enabled))
+        foreach (var job in jobs.Where(j => j.Enabled).SelectMany(j => j.AllStorages.Select(j.OnStorage)))
         {
             cancellationToken.ThrowIfCancellationRequested();
             try { total += await _retention.CleanupStaleUploadsAsync(job, cancellationToken); }

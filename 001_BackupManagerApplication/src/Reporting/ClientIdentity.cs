@@ -8,8 +8,6 @@ namespace BackupManager.Application.Reporting;
 /// </summary>
 public sealed record ClientIdentity
 {
-    public string? ClientName { get; init; }
-    public string MachineName { get; init; } = string.Empty;
     /// <summary>Открытый ключ машины, Base64 SPKI.</summary>
     public string PublicKey { get; init; } = string.Empty;
     public DateTimeOffset ExpiresAtUtc { get; init; }

@@ -324,7 +324,7 @@ public sealed class ReportUploader
             cancellationToken.ThrowIfCancellationRequested();
             var target = group.First().Target;
             var uploaded = await TryUploadStorageUsageAsync(target, [.. group], cancellationToken);
-            // The job fallback for measurements applies only when the failed target is of Pcloud
+            // The job fallback for measurements applies only when the failed target is of Hub
             // kind, and each measurement goes only to a job storage of a different kind, so the
             // same unreachable service is not retried.
             if (!uploaded && fallback && target.Kind == StorageKind.Hub)

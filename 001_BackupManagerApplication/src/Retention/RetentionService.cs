@@ -51,14 +51,14 @@ public sealed class RetentionService : IRetentionService
             .ListAsync(provider, job, _logger, cancellationToken).ConfigureAwait(false);
 
         // The listing was taken before cleanup, so copies deleted in it are subtracted from the
-        // bytes in use by file name.
+        // bytes in use by full path.
         var deleted = new HashSet<string>(StringComparer.Ordinal);
         var outcome = await ApplyCoreAsync(job, provider, listing, cancellationToken, justCreated)
             .ConfigureAwait(false);
         deleted.UnionWith(outcome.Deleted);
 
         var ourBytes = listing.Owned
-            .Where(x => !deleted.Contains(x.File.Name))
+            .Where(x => !deleted.Contains(x.File.FullPath))
             .Sum(x => x.File.SizeBytes);
         // Partial uploads count toward the space in use whatever their age.
         ourBytes += listing.OwnUploads.Sum(u => u.SizeBytes);
@@ -271,7 +271,7 @@ public sealed class RetentionService : IRetentionService
         {
             Kept = ordered.Count - deleted.Count,
             KeptBytes = ordered.Where(b => !deletedPaths.Contains(b.File.FullPath)).Sum(b => b.File.SizeBytes),
-            Deleted = deleted,
+            Deleted = [.. deletedPaths],
             Warnings = warnings,
         };
     }

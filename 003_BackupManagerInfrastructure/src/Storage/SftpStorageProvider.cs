@@ -459,7 +459,7 @@ public sealed class SftpStorageProvider : IStorageProvider
         return ex switch
         {
             // Несовпавший ключ узнаётся ещё до авторизации: пароль этим серверу не передавался.
-            SshConnectionException when _offeredFingerprint is not null && _target.SshHostKeyFingerprint != _offeredFingerprint =>
+            SshConnectionException when _offeredFingerprint is not null && _target.SshHostKeyFingerprint?.Trim() != _offeredFingerprint =>
                 new StorageException(ErrorCategory.Configuration,
                     $"Ключ сервера SFTP не разрешён в задании: {_offeredFingerprint}. Сверьте его с сервером и разрешите в настройках хранилища.",
                     $"{subject}. Сервер предъявил ключ {_offeredFingerprint}, в задании разрешён «{_target.SshHostKeyFingerprint ?? "никакой"}».", ex),

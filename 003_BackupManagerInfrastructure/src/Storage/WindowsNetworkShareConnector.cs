@@ -214,7 +214,7 @@ public sealed class WindowsNetworkShareConnector : INetworkShareConnector
     public static StorageException Translate(int code, string shareRoot, string username)
     {
         var windowsMessage = Marshal.GetPInvokeErrorMessage(code).TrimEnd('.', ' ');
-        var detail = $"WNetAddConnection2(«{shareRoot}», пользователь «{username}») вернул " +
+        var detail = $"Обращение к «{shareRoot}» через {Who(username)} вернуло " +
                      $"код {code}: {windowsMessage}";
         var noUsername = string.IsNullOrWhiteSpace(username);
 

@@ -49,4 +49,13 @@ public sealed class JobLockManagerTests
         using var lease = await waiting.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(_b, lease!.JobId);
     }
+
+    [Fact]
+    public void Lease_outliving_the_manager_disposes_quietly()
+    {
+        var locks = new JobLockManager();
+        var lease = locks.TryAcquire(_a)!;
+        locks.Dispose();
+        lease.Dispose();
+    }
 }

@@ -122,7 +122,5 @@ public sealed class DatabaseBackupServiceTests : IAsyncLifetime
         }
 
         public Task DeleteAsync(string secretId, CancellationToken cancellationToken) => Task.FromResult(_values.Remove(secretId));
-
-        public Task<bool> ExistsAsync(string secretId, CancellationToken cancellationToken) => Task.FromResult(_values.ContainsKey(secretId));
     }
 }
