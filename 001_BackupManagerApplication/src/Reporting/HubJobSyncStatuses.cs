@@ -4,4 +4,7 @@ namespace BackupManager.Application.Reporting;
 public static class HubJobSyncStatuses
 {
     public const string Idle = "idle";
+    public const string Applied = "applied";
+    public const string Error = "error";
+    public const string Disabled = "disabled";
 }
