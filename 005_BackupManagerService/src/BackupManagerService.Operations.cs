@@ -25,13 +25,7 @@ public sealed partial class BackupManagerService
         if (coordinator.IsRunning(job.Id))
             return new RunStartedResult { Refusal = $"Задание «{job.Name}» уже выполняется." };
         if (await coordinator.FindBlockAsync(job, cancellationToken) is { } block)
-            return new RunStartedResult
-            {
-                ClientBlocked = true,
-                Refusal = string.IsNullOrWhiteSpace(block.Reason)
-                    ? $"Клиент «{block.ClientName}» отключён администратором, копии не выполняются."
-                    : $"Клиент «{block.ClientName}» отключён администратором: {block.Reason}",
-            };
+            return new RunStartedResult { ClientBlocked = true, Refusal = BackupCoordinator.DescribeBlock(block) };
         if (await coordinator.CheckLicenseAsync(job, cancellationToken) is { } licenseRefusal)
             return new RunStartedResult { LicenseRequired = true, Refusal = licenseRefusal };
 
@@ -118,8 +112,7 @@ public sealed partial class BackupManagerService
         IReadOnlyList<RemoteBackupInfo> found;
         if (jobId is { } id)
         {
-            var job = await jobs.GetAsync(id, cancellationToken)
-                ?? throw new ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {id}.");
+            var job = await RequireJobAsync(id, cancellationToken);
             found = await remoteBackups.ListAsync(StorageOf(job, storageIndex), job, cancellationToken);
         }
         else
@@ -144,8 +137,7 @@ public sealed partial class BackupManagerService
     public async Task<StorageCheckResult> VerifyBackupAsync(Guid jobId, string remoteArchivePath, string expectedSha256,
         bool fullVerification, int storageIndex, CancellationToken cancellationToken)
     {
-        var job = await jobs.GetAsync(jobId, cancellationToken)
-            ?? throw new ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {jobId}.");
+        var job = await RequireJobAsync(jobId, cancellationToken);
         var result = await verifier.VerifyAsync(StorageOf(job, storageIndex), remoteArchivePath,
             string.IsNullOrWhiteSpace(expectedSha256) ? null : expectedSha256, fullVerification, cancellationToken,
             await ArchivePasswordAsync(job, cancellationToken));

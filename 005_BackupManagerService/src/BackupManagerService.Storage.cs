@@ -10,8 +10,7 @@ public sealed partial class BackupManagerService
 {
     public async Task<StorageCheckResult> TestStorageAsync(Guid jobId, CancellationToken cancellationToken)
     {
-        var job = await jobs.GetAsync(jobId, cancellationToken)
-            ?? throw new ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {jobId}.");
+        var job = await RequireJobAsync(jobId, cancellationToken);
         return await TestStorageTargetAsync(job.Storage, cancellationToken);
     }
 
@@ -37,8 +36,7 @@ public sealed partial class BackupManagerService
 
     public async Task<StorageCertificateInfo> GetStorageCertificateAsync(Guid jobId, CancellationToken cancellationToken)
     {
-        var job = await jobs.GetAsync(jobId, cancellationToken)
-            ?? throw new ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {jobId}.");
+        var job = await RequireJobAsync(jobId, cancellationToken);
         return await ProbeStorageCertificateAsync(job.Storage, cancellationToken);
     }
 

@@ -98,6 +98,10 @@ public sealed partial class BackupManagerService(
     public Task<BackupJob?> GetJobAsync(Guid jobId, CancellationToken cancellationToken) =>
         jobs.GetAsync(jobId, cancellationToken);
 
+    private async Task<BackupJob> RequireJobAsync(Guid jobId, CancellationToken cancellationToken) =>
+        await jobs.GetAsync(jobId, cancellationToken)
+            ?? throw new Core.Errors.ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {jobId}.");
+
     public async Task SaveJobAsync(BackupJob job, CancellationToken cancellationToken)
     {
         JobValidator.EnsureValid(job);
@@ -120,8 +124,7 @@ public sealed partial class BackupManagerService(
     public async Task<BackupJob> PrepareJobCopyAsync(Guid jobId, CancellationToken cancellationToken)
     {
         var all = await jobs.GetAllAsync(cancellationToken);
-        var source = all.FirstOrDefault(j => j.Id == jobId)
-            ?? throw new Core.Errors.ConfigurationException("Задание не найдено: возможно, его уже удалили.", $"Нет задания {jobId}.");
+        var source = await RequireJobAsync(jobId, cancellationToken);
 
         async Task<string> CopySecretAsync(string secretId)
         {

@@ -63,7 +63,14 @@ public sealed class OperationRegistry(TimeProvider timeProvider, ILogger<Operati
         var running = _operations.Values.ToList();
         foreach (var operation in running)
             Cancel(operation.Id);
-        await Task.WhenAll(running.Select(o => o.Task)).WaitAsync(TimeSpan.FromSeconds(60)).ContinueWith(_ => { });
+        try
+        {
+            await Task.WhenAll(running.Select(o => o.Task)).WaitAsync(TimeSpan.FromSeconds(60));
+        }
+        catch (TimeoutException)
+        {
+            logger.LogWarning("Не все операции завершились за минуту после отмены");
+        }
     }
 
     /// <summary>Одна операция и её последнее известное состояние.</summary>

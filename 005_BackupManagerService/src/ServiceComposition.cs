@@ -59,8 +59,8 @@ public static class ServiceComposition
 
         // Файлы, архивы, хранилища, базы данных, 1С, теневые копии.
         services.AddSingleton<IFileScanner, FileSystemScanner>();
-        services.AddSingleton<IArchiveReader>(provider => new ZipArchiveReader(provider.GetRequiredService<ILogger<ZipArchiveReader>>()));
-        services.AddSingleton<IArchiveWriter>(provider => new ZipArchiveWriter(provider.GetRequiredService<ILogger<ZipArchiveWriter>>()));
+        services.AddSingleton<IArchiveReader, ZipArchiveReader>();
+        services.AddSingleton<IArchiveWriter, ZipArchiveWriter>();
         services.AddSingleton<Func<string, IArchiveWriter>>(provider =>
             password => new EncryptedZipArchiveWriter(password, provider.GetRequiredService<ILogger<EncryptedZipArchiveWriter>>()));
         services.AddSingleton<INetworkShareConnector, WindowsNetworkShareConnector>();
@@ -94,14 +94,12 @@ public static class ServiceComposition
             provider.GetRequiredService<TimeProvider>(), provider.GetRequiredService<ILogger<HubEventReporter>>(), appVersion));
 
         // Копирование, расписание, хранение копий, восстановление.
-        services.AddSingleton(_ => new JobLockManager());
+        services.AddSingleton<JobLockManager>();
         services.AddSingleton<RetryExecutor>();
-        services.AddSingleton<BackgroundPriority>(provider => new BackgroundPriority(provider.GetRequiredService<ILogger<BackgroundPriority>>()));
+        services.AddSingleton<BackgroundPriority>();
+        // Один и тот же учёт места: его пополняет окно, читает хранение копий.
         services.AddSingleton<ObservedCapacityStore>();
-        services.AddSingleton<IRetentionService>(provider => new RetentionService(
-            provider.GetRequiredService<IStorageProviderFactory>(), provider.GetRequiredService<TimeProvider>(),
-            provider.GetRequiredService<ILogger<RetentionService>>(), provider.GetRequiredService<IJobRepository>(),
-            provider.GetRequiredService<ObservedCapacityStore>()));
+        services.AddSingleton<IRetentionService, RetentionService>();
         services.AddSingleton(provider => new BackupEngine(
             provider.GetRequiredService<IFileScanner>(), provider.GetRequiredService<IArchiveWriter>(),
             provider.GetRequiredService<IArchiveReader>(), provider.GetRequiredService<IStorageProviderFactory>(),
@@ -117,14 +115,8 @@ public static class ServiceComposition
         services.AddSingleton<BackupWatchdog>();
         services.AddSingleton<CrashRecoveryService>();
         services.AddSingleton<LogMaintenanceService>();
-        services.AddSingleton(provider => new RestoreEngine(
-            provider.GetRequiredService<IStorageProviderFactory>(), provider.GetRequiredService<IArchiveReader>(),
-            provider.GetRequiredService<IHistoryStore>(), provider.GetRequiredService<INotificationDispatcher>(), paths,
-            provider.GetRequiredService<TimeProvider>(), provider.GetRequiredService<ILogger<RestoreEngine>>(),
-            databases: provider.GetRequiredService<IDatabaseBackup>()));
-        services.AddSingleton(provider => new BackupVerifier(
-            provider.GetRequiredService<IStorageProviderFactory>(), provider.GetRequiredService<IArchiveReader>(), paths,
-            provider.GetRequiredService<ILogger<BackupVerifier>>()));
+        services.AddSingleton<RestoreEngine>();
+        services.AddSingleton<BackupVerifier>();
         services.AddSingleton<RemoteBackupBrowser>();
         services.AddSingleton<StorageFolderBrowser>();
         services.AddSingleton<IRestoreRegistry, RestoreRegistry>();

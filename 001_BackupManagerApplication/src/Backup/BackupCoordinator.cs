@@ -63,6 +63,13 @@ public sealed class BackupCoordinator
         return refusal;
     }
 
+    /// <summary>Почему клиент не копирует — текст для пользователя.</summary>
+    public static string DescribeBlock(BlockedClient block) =>
+        // A blank or whitespace reason falls back to the generic message.
+        string.IsNullOrWhiteSpace(block.Reason)
+            ? $"Клиент «{block.ClientName}» отключён администратором, копии не выполняются."
+            : $"Клиент «{block.ClientName}» отключён администратором: {block.Reason}";
+
     public bool IsRunning(Guid jobId) => _locks.IsRunning(jobId);
     public IReadOnlyCollection<Guid> RunningJobs => _locks.RunningJobs;
 
@@ -91,10 +98,7 @@ public sealed class BackupCoordinator
 
         if (await FindBlockAsync(job, settings, cancellationToken) is { } block)
         {
-            // A blank or whitespace reason falls back to the generic message.
-            var why = string.IsNullOrWhiteSpace(block.Reason)
-                ? $"Клиент «{block.ClientName}» отключён администратором, копии не выполняются."
-                : $"Клиент «{block.ClientName}» отключён администратором: {block.Reason}";
+            var why = DescribeBlock(block);
 
             _logger.LogWarning("Задание «{JobName}» не запущено: клиент «{Client}» отключён администратором (с {Since})",
                 job.Name, block.ClientName, block.BlockedAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm"));

@@ -198,7 +198,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
         return false;
     }
 
-    private static StorageCertificateInfo DescribeCertificate(X509Certificate certificate)
+    internal static StorageCertificateInfo DescribeCertificate(X509Certificate certificate)
     {
         // The thumbprint is SHA-256 over the DER bytes, not X509Certificate2.Thumbprint, which is
         // SHA-1. The value therefore has 64 hex characters and must be compared against a pin of
