@@ -218,7 +218,7 @@ class Hub:
             # BlockListSignature: clients signed without machines, machines without clients.
             part = lambda c, m: dotnet_json({"serial": serial, "clients": c, "machines": m, "signature": None, "machineSignature": None})
             return dotnet_json({"serial": serial, "clients": clients, "machines": machines, "signature": self.sign(part(clients, [])),
-                                "machineSignature": self.sign(part([], machines)) if machines else None})
+                                "machineSignature": self.sign(part([], machines))})
         self.publish(os.path.join(folder, "blocked.json"), json.dumps(source, sort_keys=True), make)
 
     def publish_jobs(self, folder):

@@ -115,7 +115,9 @@ public sealed class ReportHubTests(ReportHubFixture hub)
             && File.ReadAllText(Path.Combine(hub.HubReports, "blocked.json")).Contains("ООО Закрыто"), "the block list");
 
         var coordinator = machine.Get<BackupCoordinator>();
-        var blocked = await coordinator.RunAsync(FilesJob(machine, "Закрытый клиент", "ООО Закрыто"), new BackupRunRequest(), null, None);
+        var closedJob = FilesJob(machine, "Закрытый клиент", "ООО Закрыто");
+        await machine.Get<IJobRepository>().SaveAsync(closedJob, None);
+        var blocked = await coordinator.RunAsync(closedJob, new BackupRunRequest(), null, None);
         Assert.False(blocked.Started);
         Assert.Equal(BackupStartRefusal.ClientBlocked, blocked.Refusal);
         var openJob = FilesJob(machine, "Открытый клиент", "ООО Открыто");
@@ -128,6 +130,13 @@ public sealed class ReportHubTests(ReportHubFixture hub)
         Assert.Equal(3, known.List.Serial);
         Assert.Single(known.List.Machines);
         Assert.False(string.IsNullOrEmpty((await machine.Get<ISettingsRepository>().GetAsync(None)).Reporting.HubCertificateThumbprint));
+
+        // The hub lifts the block: a later list with no clients and no machines, its empty machine section signed.
+        hub.Input("blocked.json", new { Serial = 4, Clients = Array.Empty<object>(), Machines = Array.Empty<object>() });
+        await ReportHubFixture.WaitForAsync(() => File.ReadAllText(Path.Combine(hub.HubReports, "blocked.json")).Contains("\"serial\": 4,"), "the lifted block list");
+        var lifted = await coordinator.RunAsync(closedJob, new BackupRunRequest(), null, None);
+        Assert.True(lifted.Started, lifted.Refusal.ToString());
+        Assert.Equal(4, machine.Get<BlockListGuard>().GetKnownState()!.List.Serial);
     }
 
     [Fact]
