@@ -712,7 +712,7 @@ public sealed class BackupEngine
         //  a change even if it carries an old timestamp.
         return !known.TryGetValue(file.ArchivePath, out var entry)
                || file.SizeBytes != entry.SizeBytes
-               || file.LastWriteTimeUtc > entry.LastWriteTimeUtc;
+               || file.LastWriteTimeUtc != entry.LastWriteTimeUtc;
     }
 
     private async Task<(long Files, long Bytes)> CountSourcesAsync(RunContext context, CancellationToken cancellationToken)

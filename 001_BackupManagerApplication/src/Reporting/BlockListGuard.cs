@@ -184,13 +184,6 @@ public sealed class BlockListGuard
 
             using (authority)
             {
-                // Сертификат рядом со списком сверяется с запомненным отпечатком центра:
-                // иначе любой, кто может писать на хранилище, положил бы свой сертификат и свой список.
-                if (!await IsExpectedAuthorityAsync(authority, settings, cancellationToken).ConfigureAwait(false))
-                {
-                    return null;
-                }
-
                 if (!BlockListSignature.Verify(list, authority))
                 {
                     _logger.LogError(
@@ -222,6 +215,14 @@ public sealed class BlockListGuard
                 else
                 {
                     list = list with { Machines = [] };
+                }
+
+                // Сертификат рядом со списком сверяется с запомненным отпечатком центра:
+                // иначе любой, кто может писать на хранилище, положил бы свой сертификат и свой список.
+                // It runs after the signatures, so only a certificate whose list verified is pinned.
+                if (!await IsExpectedAuthorityAsync(authority, settings, cancellationToken).ConfigureAwait(false))
+                {
+                    return null;
                 }
             }
 
@@ -278,8 +279,8 @@ public sealed class BlockListGuard
         var actual = certificate.Thumbprint;
         var expected = settings.Reporting.HubCertificateThumbprint;
 
-        // The first hub certificate seen is pinned by saving its thumbprint into the settings, and
-        // every later list must come with that certificate.
+        // The first hub certificate whose list verified is pinned by saving its thumbprint into the
+        // settings, and every later list must come with that certificate.
         if (string.IsNullOrWhiteSpace(expected))
         {
             await _settings

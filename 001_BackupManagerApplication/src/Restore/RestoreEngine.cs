@@ -604,8 +604,8 @@ public sealed class RestoreEngine
             catch (OperationCanceledException)
             {
                 // The partially written file is removed before the cancellation propagates, so no
-                // truncated file is left at the target path.
-                TryDeleteFile(targetPath);
+                // truncated file is left at the target path; a file never opened is left as it was.
+                if (state.TargetOpened) TryDeleteFile(targetPath);
                 throw;
             }
             catch (Exception exception) when (
@@ -624,10 +624,11 @@ public sealed class RestoreEngine
                     state.Request.RestoreId,
                     entry.Name);
 
-                // A failed file is deleted rather than left partly written. It is not added to
+                // A failed file is deleted rather than left partly written; one whose entry could
+                // not even be opened was never touched and stays. It is not added to
                 // ExtractedPaths, so a later archive of the chain treats any file still at that
                 // path as pre-existing.
-                TryDeleteFile(targetPath);
+                if (state.TargetOpened) TryDeleteFile(targetPath);
             }
 
             // Processed counts skipped files apart from this line, because skipped files report
@@ -685,6 +686,7 @@ public sealed class RestoreEngine
 
     private async Task ExtractEntryAsync(RestoreState state, IArchiveHandle handle, ArchiveEntryInfo entry, string targetPath, CancellationToken cancellationToken)
     {
+        state.TargetOpened = false;
         var directory = Path.GetDirectoryName(targetPath);
         if (!string.IsNullOrEmpty(directory))
         {
@@ -700,6 +702,7 @@ public sealed class RestoreEngine
             await using (var source = handle.OpenEntry(entry.Name))
             await using (var destination = new FileStream(targetPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 1, FileOptions.Asynchronous))
             {
+                state.TargetOpened = true;
                 while (true)
                 {
                     // A pool may return a larger array than requested, so reads are capped at
@@ -850,6 +853,9 @@ public sealed class RestoreEngine
     {
         /// <summary>Извлечённые этим восстановлением пути, с учётом уже занятых имён.</summary>
         public HashSet<string> ExtractedPaths { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Whether the current entry's target file was opened for writing.</summary>
+        public bool TargetOpened { get; set; }
 
         /// <summary>
         /// Исходный путь → путь, под которым восстановленный файл положен рядом с существующим;

@@ -266,6 +266,11 @@ public sealed class BackupWatchdog
         // The outage runs from first detection to the new success, for example detected at 10:00
         // and recovered at 14:30 gives 4 h 30 min.
         var outage = recoveredAt - alert.FirstDetectedUtc;
+        // The last success before the outage is the newest one older than the first detection.
+        var beforeOutage = (await _history.GetSuccessfulRunsWithArchiveAsync(job.Id, cancellationToken))
+            .Select(r => r.CompletedAtUtc ?? r.StartedAtUtc)
+            .Where(at => at < alert.FirstDetectedUtc)
+            .Max(at => (DateTimeOffset?)at);
 
         _logger.LogInformation(
             "Контроль выполнения: работа задания «{JobName}» восстановлена, период недоступности {Outage}",
@@ -279,7 +284,7 @@ public sealed class BackupWatchdog
                 JobId = job.Id,
                 JobName = job.Name,
                 OutageDuration = outage,
-                LastSuccessBeforeOutageUtc = alert.FirstDetectedUtc,
+                LastSuccessBeforeOutageUtc = beforeOutage,
             },
             cancellationToken);
 

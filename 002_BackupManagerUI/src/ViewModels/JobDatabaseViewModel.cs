@@ -190,6 +190,7 @@ public sealed partial class JobDatabaseViewModel : ObservableObject
     private async Task LoadDatabasesAsync()
     {
         var wasEnabled = Enabled;
+        var listed = false;
         // Без включённого источника TryBuild не собрал бы его для подключения.
         Enabled = true;
         try
@@ -239,14 +240,16 @@ public sealed partial class JobDatabaseViewModel : ObservableObject
                 Databases.Add(new DatabaseOption(row.Name, row.SizeBytes, row.IsSystem, previousSelection.Contains(row.Name)));
             }
 
+            listed = true;
+
             StatusText = "Подключено.";
         }
         finally
         {
             // The source stays switched on after a successful listing even if it was off before,
             // so databases fetched by the user are not silently dropped from the plan; with
-            // nothing listed it returns to its earlier state.
-            Enabled = wasEnabled || Databases.Count > 0;
+            // nothing listed, or a failed connect, it returns to its earlier state.
+            Enabled = wasEnabled || listed && Databases.Count > 0;
         }
     }
 

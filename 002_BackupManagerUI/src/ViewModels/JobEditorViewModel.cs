@@ -950,7 +950,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
                 ScheduleKind.Weekly =>
                     $"в {runs}, дни: " + string.Join(", ", DaysOfWeek.Where(d => d.IsSelected).Select(d => d.Title)),
                 ScheduleKind.Monthly => $"ежемесячно {DayOfMonth} числа в {runs}",
-                ScheduleKind.EveryNHoursMinutes => $"каждые {FormatInterval(IntervalMinutes)}, начиная с {RunTimes.FirstOrDefault() ?? TimeOfDay}",
+                ScheduleKind.EveryNHoursMinutes => $"каждые {FormatInterval(IntervalMinutes)}, начиная с {TimeOfDay}",
                 ScheduleKind.EveryNDays => $"раз в {IntervalDays} дн. от {AnchorDate:dd.MM.yyyy} в {runs}",
                 ScheduleKind.EveryNMonths =>
                     $"раз в {IntervalMonths} мес., {DayOfMonth} числа, от {AnchorDate:MM.yyyy} в {runs}",

@@ -108,6 +108,7 @@ public sealed partial class JobLogViewModel : ObservableObject
             return;
         }
 
+        var run = SelectedRun;
         IsBusy = true;
         LogText = "Чтение журнала…";
         // Switch to the log tab so the placeholder text is visible while the service is read.
@@ -116,8 +117,14 @@ public sealed partial class JobLogViewModel : ObservableObject
         {
             // Reads up to 2000 log lines; null means the service was unavailable.
             var lines = await _connection.TryInvokeAsync(
-                (client, token) => client.GetRunLogAsync(SelectedRun.Record.RunId, 2000, token),
+                (client, token) => client.GetRunLogAsync(run.Record.RunId, 2000, token),
                 default).ConfigureAwait(true);
+
+            // Another run chosen meanwhile has cleared the log; this one's lines no longer belong.
+            if (!ReferenceEquals(run, SelectedRun))
+            {
+                return;
+            }
 
             LogText = lines is null ? "Служба недоступна, журнал прочитать не удалось." : string.Join(System.Environment.NewLine, lines);
         }

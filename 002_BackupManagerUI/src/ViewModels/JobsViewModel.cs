@@ -55,10 +55,9 @@ public sealed partial class JobsViewModel(
             Jobs,
             jobs.OrderBy(static j => j.Name, StringComparer.CurrentCulture).ToList(),
             static (left, right) => left.JobId == right.JobId);
-        // When the previously selected job is gone from the refreshed list, the old summary object
-        // stays selected even though it is no longer in Jobs, so commands remain enabled and act
-        // on a job that may not exist.
-        SelectedJob = Jobs.FirstOrDefault(j => j.JobId == selectedId) ?? SelectedJob;
+        // When the previously selected job is gone from the refreshed list, nothing stays selected,
+        // so the commands for the selected job are disabled.
+        SelectedJob = Jobs.FirstOrDefault(j => j.JobId == selectedId);
     }
 
     [RelayCommand]
@@ -104,8 +103,15 @@ public sealed partial class JobsViewModel(
             return;
         }
 
-        var job = await _connection.TryInvokeAsync(
-            (client, ct) => client.GetJobAsync(SelectedJob.JobId, ct));
+        // A failed call is told apart from a missing job: only a call that went through can say
+        // the job is gone.
+        BackupJob? job = null;
+        if (!await _connection.TryInvokeAsync(async (client, ct) => { job = await client.GetJobAsync(SelectedJob.JobId, ct); }))
+        {
+            _dialogs.ShowWarning("Служба недоступна, открыть задание не удалось.", "MilaNor");
+            return;
+        }
+
         if (job is null)
         {
             // GetJobAsync возвращает null, когда задание уже удалено в другом окне (за время,
@@ -268,8 +274,13 @@ public sealed partial class JobsViewModel(
 
         // Сводка устарела: задание могли удалить в другом окне ещё до клика — и тихий return
         // выглядел как сломанный переключатель. Честно сообщаем и освежаем список.
-        var job = await _connection.TryInvokeAsync(
-            (client, ct) => client.GetJobAsync(summary.JobId, ct));
+        BackupJob? job = null;
+        if (!await _connection.TryInvokeAsync(async (client, ct) => { job = await client.GetJobAsync(summary.JobId, ct); }))
+        {
+            _dialogs.ShowWarning("Служба недоступна, изменить задание не удалось.", "MilaNor");
+            return;
+        }
+
         if (job is null)
         {
             _dialogs.ShowWarning("Задание не найдено. Возможно, оно было удалено.", "MilaNor");

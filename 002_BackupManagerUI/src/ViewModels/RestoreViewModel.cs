@@ -653,6 +653,11 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
                 $"Восстановление запущено.\n\n{how}\n\nРезультат появится в разделе «История восстановления».",
                 "MilaNor");
         }
+        catch (RemoteInvocationException error)
+        {
+            StatusText = "Восстановление не запущено.";
+            _dialogs.ShowError(error.Message, "Восстановление");
+        }
         finally
         {
             IsBusy = false;

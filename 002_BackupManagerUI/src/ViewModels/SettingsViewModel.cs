@@ -165,8 +165,8 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 			ReportStorage.Load(settings.Reporting.DedicatedStorage);
 			ReportingSummary = BuildReportingSummary(settings.Reporting);
 			WatchdogEnabled = settings.Notifications.WatchdogEnabled;
-			// The casts truncate, so a stored interval of 90 minutes shows as 1 reminder hour.
-			// Saving it unchanged then writes back 1 hour.
+			// The casts truncate, so a stored interval of 90 minutes shows as 1 reminder hour;
+			// saving it unchanged keeps the stored 90 minutes.
 			ReminderHours = (int)settings.Notifications.ReminderInterval.TotalHours;
 			WatchdogIntervalMinutes = (int)settings.Scheduler.WatchdogInterval.TotalMinutes;
 			TickIntervalSeconds = (int)settings.Scheduler.TickInterval.TotalSeconds;
@@ -253,7 +253,9 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 			Notifications = _current.Notifications with
 			{
 				WatchdogEnabled = WatchdogEnabled,
-				ReminderInterval = TimeSpan.FromHours(System.Math.Max(1, ReminderHours)),
+				ReminderInterval = ReminderHours == (int)_current.Notifications.ReminderInterval.TotalHours
+					? _current.Notifications.ReminderInterval
+					: TimeSpan.FromHours(System.Math.Max(1, ReminderHours)),
 			},
 			Reporting = _current.Reporting with
 			{

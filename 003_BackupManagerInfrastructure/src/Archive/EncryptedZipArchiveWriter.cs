@@ -90,10 +90,11 @@ public sealed class EncryptedZipArchiveWriter(
 
                         try
                         {
+                            // No size is declared: a file still being written may differ from the
+                            // scanned size, and the entry takes whatever was read.
                             var entry = new ZipEntry(file.ArchivePath)
                             {
                                 DateTime = file.LastWriteTimeUtc.UtcDateTime,
-                                Size = file.SizeBytes,
                                 AESKeySize = 256,
                             };
                             zip.PutNextEntry(entry);

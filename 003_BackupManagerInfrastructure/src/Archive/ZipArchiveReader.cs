@@ -172,7 +172,7 @@ public sealed class ZipArchiveReader(
             }
             return false;
         }
-        catch (Exception exception) when (exception is SharpZipBaseException or IOException)
+        catch (Exception exception) when (exception is SharpZipBaseException or IOException or UnauthorizedAccessException)
         {
             // Ошибки чтения обработает обычное открытие.
             return false;
@@ -254,6 +254,8 @@ public sealed class ZipArchiveReader(
             }
             string? failure = null;
             long processed = 0;
+            // Bytes of the entries already tested: BytesTested counts within the current entry.
+            long done = 0;
             // Progress here is measured against the archive size on disk, not the unpacked size,
             // so the ratio is approximate.
             var totalBytes = stream.Length;
@@ -270,7 +272,8 @@ public sealed class ZipArchiveReader(
                         var entryName = status.Entry?.Name ?? "(архив целиком)";
                         failure = "Запись «" + entryName + "» не прошла проверку: " + message;
                     }
-                    processed = status.BytesTested;
+                    if (status.Operation == TestOperation.EntryComplete) done += status.BytesTested;
+                    processed = status.Operation == TestOperation.EntryData ? done + status.BytesTested : done;
                     progress?.Report(new TransferProgress(processed, totalBytes));
                 });
             // TestArchive can fail without calling back with a message, so a general reason is set

@@ -91,6 +91,9 @@ public sealed class FileSystemScanner : IFileScanner
         // root "docs" with subfolder "a" gives children under "docs/a".
         var pending = new Stack<(string Path, string ArchiveRoot)>();
         pending.Push((fullSourcePath, source.ArchiveRoot));
+        // Folders already taken into the walk, a followed link by the folder it leads to; a link to
+        // one of them, such as one of its own ancestors, is not walked again.
+        var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Path.TrimEndingDirectorySeparator(fullSourcePath) };
 
         while (pending.Count > 0)
         {
@@ -125,8 +128,8 @@ public sealed class FileSystemScanner : IFileScanner
                 }
 
                 // Junctions are reparse points too, so they are skipped along with symlinks. When
-                // FollowSymlinks is set, a linked directory is pushed like any other, and nothing
-                // in this method stops a cycle.
+                // FollowSymlinks is set, a linked directory is pushed like any other unless the
+                // folder it leads to was already walked.
                 bool isReparsePoint = (attributes & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
                 if (isReparsePoint && !filters.FollowSymlinks)
                 {
@@ -145,6 +148,12 @@ public sealed class FileSystemScanner : IFileScanner
                     // the subdirectories are dropped. Excluded or skipped directories add no
                     // issue.
                     if (!source.Recursive || IsDirectoryExcluded(entryPath, entryName, filters))
+                    {
+                        continue;
+                    }
+
+                    var folder = isReparsePoint ? Directory.ResolveLinkTarget(entryPath, returnFinalTarget: true)?.FullName ?? entryPath : entryPath;
+                    if (!visited.Add(PathUtilities.ToDisplayPath(Path.TrimEndingDirectorySeparator(folder))) && isReparsePoint)
                     {
                         continue;
                     }
@@ -304,7 +313,7 @@ public sealed class FileSystemScanner : IFileScanner
 
             if (string.Equals(
                     Path.TrimEndingDirectorySeparator(Path.GetFullPath(excluded)),
-                    Path.TrimEndingDirectorySeparator(fullPath),
+                    Path.TrimEndingDirectorySeparator(PathUtilities.ToDisplayPath(fullPath)),
                     StringComparison.OrdinalIgnoreCase))
             {
                 return true;

@@ -191,7 +191,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                 Summary = $"Соединение с {_target.Host} успешно, бакет «{_bucket}», папка «{target}» доступна для записи.",
             };
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // BackupManager exceptions are already classified and pass through unchanged.
             // Everything else is mapped by Classify.
@@ -283,7 +283,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             // A folder exists if at least one key has its prefix. A null KeyCount counts as none.
             return (response.KeyCount ?? 0) > 0;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw Classify(ex, "проверка каталога", target);
         }
@@ -308,7 +308,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             // Only 404 means "absent". Other errors are classified and thrown.
             return null; // отсутствие объекта штатный ответ, не ошибка
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw Classify(ex, "сведения о файле", target);
         }
@@ -345,7 +345,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             }
             await UploadInPartsAsync(source, Key(target), total, progress, cancellationToken);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException and not BackupManagerException)
+        catch (Exception ex) when (ex is not BackupManagerException && (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested))
         {
             throw Classify(ex, "загрузка", target);
         }
@@ -438,7 +438,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                 progress?.Report(new TransferProgress(received, total));
             }
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw Classify(ex, "скачивание", target);
         }
@@ -487,7 +487,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             if (lockUntil is { } u)
                 _logger.LogInformation("Копия {Path} защищена от удаления до {Until:dd.MM.yyyy}", to, u);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // The path in the message names both ends of the rename.
             throw Classify(ex, "переименование", $"{from} → {to}");
@@ -564,7 +564,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                 $"Копия «{RemotePath.GetFileName(target)}» защищена от удаления (Object Lock) — она удалится после конца срока защиты.",
                 $"Удаление «{target}» в бакете «{_bucket}» отклонено: {ex.ErrorCode}: {ex.Message}", ex);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw Classify(ex, "удаление", target);
         }
@@ -593,7 +593,7 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
                 request.ContinuationToken = response.NextContinuationToken;
             } while (response.IsTruncated == true);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             throw Classify(ex, "получение списка", target);
         }

@@ -359,9 +359,11 @@ public sealed class SftpStorageProvider : IStorageProvider
                 // rename.
                 _client.RenameFile(from, to, true);
             }
-            catch (SshException ex) when (ex.Message.Contains("not supported", StringComparison.OrdinalIgnoreCase))
+            catch (Exception ex) when (ex is NotSupportedException or SftpException { StatusCode: StatusCode.OperationUnsupported }
+                || ex is SshException && ex.Message.Contains("not supported", StringComparison.OrdinalIgnoreCase))
             {
-                // Старые серверы не заменяют существующее имя при прямом rename.
+                // Старые серверы не заменяют существующее имя при прямом rename. Without the
+                // extension the library refuses with NotSupportedException before asking the server.
                 if (_client.Exists(to))
                 {
                     _client.DeleteFile(to);

@@ -301,7 +301,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             await CreateDirectoriesAsync(target, cancellationToken);
             _logger.LogInformation("Создан удалённый каталог {Path}", target);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "создание каталога", target);
         }
@@ -328,7 +328,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
                 })
                 .ToList();
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "получение списка файлов", target);
         }
@@ -346,7 +346,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
                 .Select(e => RemotePath.Combine(target, e.Name))
                 .ToList() ?? new List<string>();
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "получение списка каталогов", target);
         }
@@ -402,7 +402,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
         {
             return await GetFileInfoCoreAsync(target, cancellationToken);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "получение сведений о файле", target);
         }
@@ -420,7 +420,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
         {
             await PutAsync(source, target, total, progress, cancellationToken);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "загрузка файла", target);
         }
@@ -441,7 +441,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             await using var body = await response.Content.ReadAsStreamAsync(cancellationToken);
             await CopyAsync(body, destination, total, progress, cancellationToken);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "скачивание файла", target);
         }
@@ -462,7 +462,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             using var response = await _http.SendAsync(request, cancellationToken);
             await EnsureSuccessAsync(response, "переименование файла", from + " → " + to, cancellationToken);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "переименование файла", from + " → " + to);
         }
@@ -477,7 +477,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             await DeleteCoreAsync(target, cancellationToken);
             _logger.LogInformation("Удалён удалённый файл {Path}", target);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "удаление файла", target);
         }
@@ -491,7 +491,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
         {
             return await DirectoryExistsCoreAsync(target, cancellationToken);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "проверка каталога", target);
         }
@@ -521,7 +521,7 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             _verified = true;
             _logger.LogDebug("Установлено соединение с {Uri} под пользователем {User}", _baseUri, _target.Username);
         }
-        catch (Exception e) when (e is not OperationCanceledException && e is not BackupManagerException)
+        catch (Exception e) when ((e is not OperationCanceledException || !cancellationToken.IsCancellationRequested) && e is not BackupManagerException)
         {
             throw Classify(e, "подключение", "/");
         }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using BackupManager.Application.Backup;
 using BackupManager.Application.Licensing;
@@ -117,6 +118,16 @@ public sealed class ReportHubTests(ReportHubFixture hub)
         var coordinator = machine.Get<BackupCoordinator>();
         var closedJob = FilesJob(machine, "Закрытый клиент", "ООО Закрыто");
         await machine.Get<IJobRepository>().SaveAsync(closedJob, None);
+
+        // On every route the list lies beside another certificate and fails its signature: it is refused and pins nothing.
+        var authorities = new[] { hub.HubReports, Path.Combine(hub.Store, "reports") }.Select(f => Path.Combine(f, "hub-ca.crt")).ToList();
+        var genuine = File.ReadAllText(authorities[0]);
+        using (var key = RSA.Create(2048))
+            authorities.ForEach(a => File.WriteAllText(a, new CertificateRequest("CN=Чужой центр", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1)).ExportCertificatePem()));
+        Assert.Null(await machine.Get<BlockListGuard>().FindBlockAsync(closedJob, await machine.Get<ISettingsRepository>().GetAsync(None), None));
+        authorities.ForEach(a => File.WriteAllText(a, genuine));
+
         var blocked = await coordinator.RunAsync(closedJob, new BackupRunRequest(), null, None);
         Assert.False(blocked.Started);
         Assert.Equal(BackupStartRefusal.ClientBlocked, blocked.Refusal);

@@ -65,4 +65,33 @@ public sealed class ArchiveRoundTripTests : IDisposable
         await using var handle = await _reader.OpenAsync(archive, "неверный", CancellationToken.None);
         Assert.Equal("Неверный пароль архива.", Assert.Throws<ArchiveException>(() => handle.OpenEntry("a.txt")).UserMessage);
     }
+
+    [Fact]
+    public async Task A_file_whose_size_changed_since_the_scan_is_archived_as_read()
+    {
+        var file = Path.Combine(_root, "growing.log");
+        await File.WriteAllTextAsync(file, "строка, дописанная после обхода");
+        var archive = Path.Combine(_root, "growing.zip");
+        await new EncryptedZipArchiveWriter("пароль", NullLogger.Instance).CreateAsync(archive,
+            new[] { new ScannedFile { FullPath = file, ArchivePath = "growing.log", SizeBytes = 5, LastWriteTimeUtc = DateTimeOffset.UtcNow } }.ToAsyncEnumerable(),
+            new BackupMetadata(), ArchiveCompressionLevel.Optimal, null, CancellationToken.None);
+
+        await using var handle = await _reader.OpenAsync(archive, "пароль", CancellationToken.None);
+        using var text = new StreamReader(handle.OpenEntry("growing.log"));
+        Assert.Equal("строка, дописанная после обхода", await text.ReadToEndAsync());
+    }
+
+    [Fact]
+    public async Task A_followed_link_to_its_own_ancestor_is_not_walked_again()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(_root, "loop", "sub")).Parent!.FullName;
+        await File.WriteAllTextAsync(Path.Combine(source, "sub", "f.txt"), "файл");
+        Directory.CreateSymbolicLink(Path.Combine(source, "sub", "back"), source);
+
+        var files = await new FileSystemScanner(NullLogger<FileSystemScanner>.Instance)
+            .ScanAsync([new BackupSource { Path = source, ArchiveRoot = "L" }], new FilterRules { FollowSymlinks = true }, new List<ScanIssue>(), CancellationToken.None)
+            .Take(50).ToListAsync();
+
+        Assert.Equal(["L/sub/f.txt"], files.Select(f => f.ArchivePath));
+    }
 }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using BackupManager.Core.Abstractions;
 using BackupManager.Core.Ipc;
 using BackupManager.Core.Model;
@@ -60,6 +61,19 @@ public sealed class ServiceRunTests(ServiceFixture service)
         Assert.Equal(RestoreStatus.Succeeded, fromFile.Status);
         Assert.Equal("первая версия", File.ReadAllText(FindRestored(fromFile.DestinationPath, "a.txt")));
         Assert.Empty(Directory.GetFiles(fromFile.DestinationPath, "c.txt", SearchOption.AllDirectories));
+
+        // Запись, которую не открыть (неизвестный метод сжатия), оставляет на месте файл, который заменила бы.
+        var broken = Path.Combine(service.Root, "broken.zip");
+        using (var zip = ZipFile.Open(broken, ZipArchiveMode.Create))
+        using (var entry = new StreamWriter(zip.CreateEntry("Docs/a.txt").Open()))
+            entry.Write("из архива");
+        var bytes = File.ReadAllBytes(broken);
+        bytes[8] = bytes[bytes.AsSpan().IndexOf("PK\u0001\u0002"u8) + 10] = 12;
+        File.WriteAllBytes(broken, bytes);
+        var kept = Folder("kept");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(kept, "Docs")).FullName, "a.txt"), "уже на месте");
+        Assert.NotEqual(RestoreStatus.Succeeded, (await RestoreAsync(new RestoreCommand { LocalArchivePath = broken, Overwrite = true }, kept)).Status);
+        Assert.Equal("уже на месте", File.ReadAllText(Path.Combine(kept, "Docs", "a.txt")));
 
         // Долгий запуск отменяется; повторный запуск, пока он идёт, отклоняется.
         File.WriteAllBytes(Path.Combine(source, "huge.bin"), RandomBytes(300));
@@ -218,9 +232,9 @@ public sealed class ServiceRunTests(ServiceFixture service)
     }
 
     /// <summary>Восстановление в новую папку; итог — его строка в истории восстановлений.</summary>
-    private async Task<RestoreRecord> RestoreAsync(RestoreCommand command)
+    private async Task<RestoreRecord> RestoreAsync(RestoreCommand command, string? destination = null)
     {
-        var destination = Path.Combine(service.Root, $"restored-{Guid.NewGuid():N}");
+        destination ??= Path.Combine(service.Root, $"restored-{Guid.NewGuid():N}");
         Assert.True((await Client.StartRestoreAsync(command with { DestinationPath = destination }, None)).Started);
         return await WaitForAsync(async () => (await Client.GetRestoreHistoryAsync(50, None))
             .FirstOrDefault(r => r.DestinationPath == destination && r.Status != RestoreStatus.Running));
