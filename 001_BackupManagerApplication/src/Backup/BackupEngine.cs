@@ -446,53 +446,63 @@ public sealed class BackupEngine
         if (!settings.Reporting.Enabled)
             return;
 
-        var report = ReportFactory.FromBackupRun(context.Job, new BackupRunResultView
+        //  Like a notification, a report that cannot be queued never overrides
+        //  the verdict on the copy or skips the cleanup after it.
+        try
         {
-            RunId = result.RunId,
-            BackupId = result.BackupId,
-            Status = result.Status,
-            StartedAtUtc = result.StartedAtUtc,
-            CompletedAtUtc = result.CompletedAtUtc,
-            BackupType = context.PlanOrFull.Type,
-            FileCount = result.FileCount,
-            TotalBytes = result.TotalBytes,
-            ArchiveSizeBytes = result.ArchiveSizeBytes,
-            ArchiveFileName = result.ArchiveFileName,
-            RemotePath = result.RemotePath,
-            ArchiveSha256 = result.ArchiveSha256,
-            BackupsKept = result.BackupsKept,
-            StoredBytes = result.StoredBytes,
-            AttemptsMade = result.AttemptsMade,
-            ErrorCategory = result.ErrorCategory,
-            ErrorMessage = result.ErrorMessage,
-            TechnicalDetails = result.TechnicalDetails,
-            Warnings = result.Warnings,
-            Storages = result.Storages.Where(d => d.Delivered).Select(d => d.Storage).ToList()
-        }, Environment.MachineName, _appVersion, _timeProvider.GetUtcNow());
-
-        await _reports.EnqueueAsync(report, cancellationToken);
-
-        //  One usage row per storage this copy delivered to, keyed by its
-        //  host:port. Both numbers were measured during the copy.
-        foreach (var (key, (ours, capacity, storageId)) in context.Measurements)
-        {
-            await _reports.EnqueueStorageUsageAsync(new StorageUsageReport
+            var report = ReportFactory.FromBackupRun(context.Job, new BackupRunResultView
             {
-                ReportId = Guid.NewGuid(),
-                MeasuredAtUtc = _timeProvider.GetUtcNow(),
-                ClientName = context.Job.ClientName,
-                MachineName = Environment.MachineName,
-                JobId = context.Job.Id,
-                JobName = context.Job.Name,
-                // «host:port» of the storage.
-                StorageHost = key,
-                OursBytes = ours,
-                TotalBytes = capacity?.TotalBytes,
-                FreeBytes = capacity?.FreeBytes,
-                CapacitySource = capacity?.Source,
-                StorageId = storageId,
-                AppVersion = _appVersion
-            }, cancellationToken);
+                RunId = result.RunId,
+                BackupId = result.BackupId,
+                Status = result.Status,
+                StartedAtUtc = result.StartedAtUtc,
+                CompletedAtUtc = result.CompletedAtUtc,
+                BackupType = context.PlanOrFull.Type,
+                FileCount = result.FileCount,
+                TotalBytes = result.TotalBytes,
+                ArchiveSizeBytes = result.ArchiveSizeBytes,
+                ArchiveFileName = result.ArchiveFileName,
+                RemotePath = result.RemotePath,
+                ArchiveSha256 = result.ArchiveSha256,
+                BackupsKept = result.BackupsKept,
+                StoredBytes = result.StoredBytes,
+                AttemptsMade = result.AttemptsMade,
+                ErrorCategory = result.ErrorCategory,
+                ErrorMessage = result.ErrorMessage,
+                TechnicalDetails = result.TechnicalDetails,
+                Warnings = result.Warnings,
+                Storages = result.Storages.Where(d => d.Delivered).Select(d => d.Storage).ToList()
+            }, Environment.MachineName, _appVersion, _timeProvider.GetUtcNow());
+
+            await _reports.EnqueueAsync(report, cancellationToken);
+
+            //  One usage row per storage this copy delivered to, keyed by its
+            //  host:port. Both numbers were measured during the copy.
+            foreach (var (key, (ours, capacity, storageId)) in context.Measurements)
+            {
+                await _reports.EnqueueStorageUsageAsync(new StorageUsageReport
+                {
+                    ReportId = Guid.NewGuid(),
+                    MeasuredAtUtc = _timeProvider.GetUtcNow(),
+                    ClientName = context.Job.ClientName,
+                    MachineName = Environment.MachineName,
+                    JobId = context.Job.Id,
+                    JobName = context.Job.Name,
+                    // «host:port» of the storage.
+                    StorageHost = key,
+                    OursBytes = ours,
+                    TotalBytes = capacity?.TotalBytes,
+                    FreeBytes = capacity?.FreeBytes,
+                    CapacitySource = capacity?.Source,
+                    StorageId = storageId,
+                    AppVersion = _appVersion
+                }, cancellationToken);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Не удалось поставить отчёт о запуске {RunId} в очередь; на результат копирования это не влияет",
+                result.RunId);
         }
     }
 

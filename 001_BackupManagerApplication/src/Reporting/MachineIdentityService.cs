@@ -53,7 +53,7 @@ public sealed class MachineIdentityService
         // cancellation still passes through.
         try
         {
-            var key = await GetOrCreateKeyAsync(cancellationToken);
+            using var key = await GetOrCreateKeyAsync(cancellationToken);
             var publicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
 
             // The file name depends on the public key as well, so a confirmation issued to an old
@@ -86,8 +86,7 @@ public sealed class MachineIdentityService
         // only.
         try
         {
-            // Each call gets its own RSA instance and disposes it here; only PrepareAsync leaves
-            // its key undisposed.
+            // Each call gets its own RSA instance and disposes it here.
             using var key = await GetOrCreateKeyAsync(cancellationToken);
             return ClientIdentity.KeyTag(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()));
         }

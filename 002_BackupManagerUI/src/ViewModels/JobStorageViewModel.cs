@@ -480,7 +480,7 @@ public sealed partial class JobStorageViewModel : ObservableObject
         if (file is null) return;
         try
         {
-            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(file);
+            using var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(file);
             // The thumbprint is computed from the file and shown in display form, and trust-any is
             // cleared the same way as after a server probe.
             TlsThumbprint = CertificateThumbprint.ForDisplay(CertificateThumbprint.Compute(certificate));

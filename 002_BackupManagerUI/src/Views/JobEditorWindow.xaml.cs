@@ -41,6 +41,9 @@ public partial class JobEditorWindow : Window
         {
             _viewModel.PropertyChanged += OnViewModelPropertyChanged;
         }
+
+        // A storage may already be selected in the new model: its password goes into the box now.
+        PasswordBox.Password = _viewModel?.SelectedStorage?.Password ?? string.Empty;
     }
 
     /// <summary>
