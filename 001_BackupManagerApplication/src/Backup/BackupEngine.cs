@@ -860,11 +860,10 @@ public sealed class BackupEngine
         if (job.ArchivePasswordSecretId is { Length: > 0 } secretId)
         {
             context.ArchivePassword = await ReadArchivePasswordAsync(job, secretId, cancellationToken);
-            var encrypted = _encryptedWriter?.Invoke(context.ArchivePassword)
+            archiveWriter = _encryptedWriter?.Invoke(context.ArchivePassword)
                 ?? throw new BackupManagerException(ErrorCategory.Configuration,
                     "Шифрование архива недоступно в этой сборке программы.",
                     $"Задание «{job.Name}»: в движке нет записи зашифрованных архивов.");
-            archiveWriter = encrypted;
             metadata = metadata with { Encrypted = true };
         }
 
@@ -1490,11 +1489,10 @@ public sealed class BackupEngine
             "Задание «{JobName}»: выгрузка баз с {Server} ({Databases})",
             context.Job.Name, database.Describe(), database.Databases.Count == 0 ? "все пользовательские" : string.Join(", ", database.Databases));
 
-        var dumped = await _databases.DumpAsync(database, directory,
+        context.Databases = await _databases.DumpAsync(database, directory,
             new SyncProgress<string>(current => context.Report(0, 0, 0, 0, currentFile: current)),
             cancellationToken);
 
-        context.Databases = dumped;
         //  The dump folder is an archive root of its own; the scanner already
         //  knows how to walk a folder into its archive, so one more source is
         //  all the rest of the run needs to notice.

@@ -16,10 +16,10 @@ internal sealed record LicenseStateFile
 
     public DateTimeOffset? ClockMarkUtc { get; init; }
 
-    // Последняя успешная proof-of-possession сверка лицензии с сервером (HE этап 3).
+    // Последняя успешная proof-of-possession сверка лицензии с сервером.
     public DateTimeOffset? OnlineCheckedAtUtc { get; init; }
 
-    // Попытка триал-запроса: пауза, доступ до подтверждения, последний исход (HE этап 5.6).
+    // Попытка триал-запроса: пауза, доступ до подтверждения, последний исход.
     public DateTimeOffset? TrialRequestedAtUtc { get; init; }
     public DateTimeOffset? TrialAttemptAtUtc { get; init; }
     /// <summary>

@@ -91,9 +91,9 @@ public sealed class BlockListGuard
             return null;
         }
 
-        var machine = _machine.MachineName;
-        var key = await _machine.GetKeyTagAsync(cancellationToken).ConfigureAwait(false);
-        var blocked = state.List.FindMachine(machine, key);
+        var machineName = _machine.MachineName;
+        var keyTag = await _machine.GetKeyTagAsync(cancellationToken).ConfigureAwait(false);
+        var blocked = state.List.FindMachine(machineName, keyTag);
         if (blocked is null)
         {
             return null;
@@ -101,7 +101,7 @@ public sealed class BlockListGuard
 
         return new BlockedClient
         {
-            ClientName = string.IsNullOrWhiteSpace(blocked.ClientName) ? machine : blocked.ClientName,
+            ClientName = string.IsNullOrWhiteSpace(blocked.ClientName) ? machineName : blocked.ClientName,
             Reason = blocked.Reason,
             BlockedAtUtc = blocked.BlockedAtUtc,
         };
@@ -257,8 +257,8 @@ public sealed class BlockListGuard
         }
     }
 
-    private static bool SameContent(ClientBlockList a, ClientBlockList b)
-        => Canonical(a) == Canonical(b);
+    private static bool SameContent(ClientBlockList list, ClientBlockList other)
+        => Canonical(list) == Canonical(other);
 
     /// <summary>
     /// The comparison ignores order: each entry is serialised and sorted ordinally. The "--" line

@@ -100,72 +100,72 @@ public sealed class HubEventReporter : INotificationDispatcher
     {
         switch (e)
         {
-            case BackupMissedEvent e3:
+            case BackupMissedEvent missed:
                 // If the missed run will not be caught up now, the report is marked Failed rather
                 // than Missed, because nothing will run until the next scheduled slot.
                 return Base(e, job, now, ReportKind.MissedExecution,
-                    e3.WillRunNow ? BackupStatus.Missed : BackupStatus.Failed) with
+                    missed.WillRunNow ? BackupStatus.Missed : BackupStatus.Failed) with
                 {
-                    StartedAtUtc = e3.ScheduledForUtc,
-                    ErrorMessage = $"Запуск по расписанию {Time(e3.ScheduledForUtc)} пропущен: {e3.Reason} "
-                                   + (e3.WillRunNow
+                    StartedAtUtc = missed.ScheduledForUtc,
+                    ErrorMessage = $"Запуск по расписанию {Time(missed.ScheduledForUtc)} пропущен: {missed.Reason} "
+                                   + (missed.WillRunNow
                                        ? "Пропущенная копия делается сейчас — её итог придёт отдельным отчётом."
                                        : "Автоматический запуск пропущенных копий в задании выключен: копия будет по расписанию."),
-                    TechnicalDetails = $"Служба запущена {Time(e3.ServiceStartedAtUtc)}.",
+                    TechnicalDetails = $"Служба запущена {Time(missed.ServiceStartedAtUtc)}.",
                 };
 
-            case RestoreSucceededEvent e4:
+            case RestoreSucceededEvent restored:
                 return Base(e, job, now, ReportKind.Restore, BackupStatus.Success) with
                 {
-                    RunId = e4.RestoreId,
-                    StartedAtUtc = e4.OccurredAtUtc - e4.Duration,
-                    ArchiveFileName = e4.ArchiveFileName,
-                    FileCount = e4.FilesRestored,
-                    TechnicalDetails = $"Папка: {e4.DestinationPath}. Восстановлено файлов: {e4.FilesRestored}" +
-                                       (e4.FilesSkipped > 0 ? $", пропущено (уже были): {e4.FilesSkipped}" : string.Empty) +
-                                       (e4.FilesOverwritten > 0 ? $", перезаписано: {e4.FilesOverwritten}" : string.Empty) +
-                                       $". Длительность: {DisplayFormat.FormatDuration(e4.Duration)}.",
+                    RunId = restored.RestoreId,
+                    StartedAtUtc = restored.OccurredAtUtc - restored.Duration,
+                    ArchiveFileName = restored.ArchiveFileName,
+                    FileCount = restored.FilesRestored,
+                    TechnicalDetails = $"Папка: {restored.DestinationPath}. Восстановлено файлов: {restored.FilesRestored}" +
+                                       (restored.FilesSkipped > 0 ? $", пропущено (уже были): {restored.FilesSkipped}" : string.Empty) +
+                                       (restored.FilesOverwritten > 0 ? $", перезаписано: {restored.FilesOverwritten}" : string.Empty) +
+                                       $". Длительность: {DisplayFormat.FormatDuration(restored.Duration)}.",
                 };
 
-            case RestoreFailedEvent e5:
+            case RestoreFailedEvent restoreFailed:
                 return Base(e, job, now, ReportKind.Restore, BackupStatus.Failed) with
                 {
-                    RunId = e5.RestoreId, ArchiveFileName = e5.ArchiveFileName,
-                    ErrorCategory = e5.Category, ErrorMessage = e5.Reason,
+                    RunId = restoreFailed.RestoreId, ArchiveFileName = restoreFailed.ArchiveFileName,
+                    ErrorCategory = restoreFailed.Category, ErrorMessage = restoreFailed.Reason,
                 };
 
-            case RestoreCancelledEvent e6:
+            case RestoreCancelledEvent restoreCancelled:
                 return Base(e, job, now, ReportKind.Restore, BackupStatus.Cancelled) with
                 {
-                    RunId = e6.RestoreId, ArchiveFileName = e6.ArchiveFileName,
+                    RunId = restoreCancelled.RestoreId, ArchiveFileName = restoreCancelled.ArchiveFileName,
                     ErrorMessage = "Восстановление прервано.",
                 };
 
-            case ServiceErrorEvent e7:
+            case ServiceErrorEvent serviceError:
                 return Base(e, job, now, ReportKind.SystemAlert, BackupStatus.Failed) with
                 {
-                    ErrorMessage = e7.Reason, TechnicalDetails = $"Компонент: {e7.Component}.",
+                    ErrorMessage = serviceError.Reason, TechnicalDetails = $"Компонент: {serviceError.Component}.",
                 };
 
-            case StorageUnavailableEvent e8:
+            case StorageUnavailableEvent unavailable:
                 return Base(e, job, now, ReportKind.SystemAlert, BackupStatus.Failed) with
                 {
-                    ErrorMessage = $"Хранилище {e8.Host} недоступно: {e8.Reason}",
+                    ErrorMessage = $"Хранилище {unavailable.Host} недоступно: {unavailable.Reason}",
                     TechnicalDetails = "Компонент: проверка хранилища.",
                 };
 
-            case StorageFileMissingEvent e9:
+            case StorageFileMissingEvent fileMissing:
                 return Base(e, job, now, ReportKind.SystemAlert, BackupStatus.Failed) with
                 {
-                    ArchiveFileName = e9.ArchiveFileName, RemotePath = e9.RemotePath,
-                    ErrorMessage = $"Копии «{e9.ArchiveFileName}» нет на хранилище, хотя в истории она числится созданной: её удалили вручную или хранилище потеряло данные.",
-                    TechnicalDetails = $"Компонент: проверка хранилища. Путь: {e9.RemotePath}.",
+                    ArchiveFileName = fileMissing.ArchiveFileName, RemotePath = fileMissing.RemotePath,
+                    ErrorMessage = $"Копии «{fileMissing.ArchiveFileName}» нет на хранилище, хотя в истории она числится созданной: её удалили вручную или хранилище потеряло данные.",
+                    TechnicalDetails = $"Компонент: проверка хранилища. Путь: {fileMissing.RemotePath}.",
                 };
 
-            case BackupWatchdogWarningEvent e2:
+            case BackupWatchdogWarningEvent watchdog:
                 return Base(e, job, now, ReportKind.SystemAlert, BackupStatus.Failed) with
                 {
-                    ErrorMessage = DescribeWatchdog(e2),
+                    ErrorMessage = DescribeWatchdog(watchdog),
                     TechnicalDetails = "Компонент: контроль выполнения.",
                 };
 
@@ -249,7 +249,7 @@ public sealed class HubEventReporter : INotificationDispatcher
         if (key is null) return;
 
         var existing = await _alertState.GetAsync(key, cancellationToken);
-        // Restored events are saved as Recovered rather than Active; all other events are saved as
+        // Restored events are saved as Resolved rather than Active; all other events are saved as
         // Active.
         var state = notificationEvent.Kind is NotificationKind.StorageRestored or NotificationKind.ServiceRestored
             ? AlertState.Resolved

@@ -223,27 +223,27 @@ public sealed class HubJobSync
         {
             // The information line is logged only on the switch into "disabled", not on every
             // pass.
-            if (state.Status != "disabled")
+            if (state.Status != HubJobSyncStatuses.Disabled)
             {
                 _logger.LogInformation("Центр прислал задания для этого компьютера, но менять задания ему не разрешено (Настройки → Центр отчётов → «Задания может менять центр»). Файл не применён");
             }
 
             return state with
             {
-                Status = "disabled",
+                Status = HubJobSyncStatuses.Disabled,
                 Message = "Центр прислал задания, но на компьютере не разрешено менять задания из центра: Настройки → Центр отчётов → «Задания может менять центр».",
             };
         }
 
         // После повторного разрешения состояние возвращается к обычному
         // (последнее применённое или «ждём»), а текущий файл применяется заново.
-        if (state.Status == "disabled")
+        if (state.Status == HubJobSyncStatuses.Disabled)
         {
             // ReapplyCurrent lets the file whose serial equals AppliedSerial go through once more,
             // because while management was off it may have been left unapplied on purpose.
             state = state with
             {
-                Status = state.AppliedSerial > 0 ? "applied" : "idle",
+                Status = state.AppliedSerial > 0 ? HubJobSyncStatuses.Applied : HubJobSyncStatuses.Idle,
                 Message = null,
                 FailedSerial = null,
                 ReapplyCurrent = true,
@@ -366,7 +366,7 @@ public sealed class HubJobSync
             _logger.LogInformation("Задания из центра №{Serial} применены: {Message}", payload.Serial, note);
             return state with
             {
-                Status = "applied",
+                Status = HubJobSyncStatuses.Applied,
                 AppliedSerial = payload.Serial,
                 AppliedAtUtc = _timeProvider.GetUtcNow(),
                 FailedSerial = null,
@@ -426,7 +426,7 @@ public sealed class HubJobSync
             _logger.LogWarning("Задания из центра: {Message}", message);
         }
 
-        return state with { Status = "error", Message = message, FailedSerial = serial };
+        return state with { Status = HubJobSyncStatuses.Error, Message = message, FailedSerial = serial };
     }
 
     /// <summary>
@@ -574,7 +574,7 @@ public sealed class HubJobSync
         CancellationToken cancellationToken)
     {
         var all = await _jobs.GetAllAsync(cancellationToken);
-        var envelope = new MachineJobsState
+        var payload = new MachineJobsState
         {
             MachineName = _machine.MachineName,
             MachineKeyTag = ClientIdentity.KeyTag(publicKey),
@@ -590,7 +590,7 @@ public sealed class HubJobSync
         };
 
         // Отпечаток по содержимому без метки времени: без перемен файл не переписывается.
-        var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(BackupJson.Serialize(envelope))));
+        var fingerprint = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(BackupJson.Serialize(payload))));
         var key = RouteKey(route);
         var now = _timeProvider.GetUtcNow();
         // The file is rewritten when its content changes, or at least once every 24 hours so the
@@ -604,7 +604,7 @@ public sealed class HubJobSync
 
         // The real time is put in only for the signed copy that gets uploaded.
         var file = await _machine.SignJobsStateAsync(
-            BackupJson.Serialize(envelope with { ReportedAtUtc = now }), cancellationToken);
+            BackupJson.Serialize(payload with { ReportedAtUtc = now }), cancellationToken);
         var bytes = Encoding.UTF8.GetBytes(BackupJson.Serialize(file));
         var path = RemotePath.Combine(folder, ClientIdentity.FileNameFor(_machine.MachineName, publicKey, ".jobs-state.json"));
 
@@ -631,7 +631,7 @@ public sealed class HubJobSync
     /// <summary>Состояние задания для страницы центра: только отображаемое.</summary>
     public static MachineJobInfo Describe(BackupJob job)
     {
-        var system = string.Join("; ", job.Sources.Select(source => source.Path)
+        var sources = string.Join("; ", job.Sources.Select(source => source.Path)
             .Concat(job.Database is null
                 ? Array.Empty<string>()
                 : new[] { $"базы {job.Database.Kind} на {job.Database.Server}" })
@@ -646,7 +646,7 @@ public sealed class HubJobSync
             Enabled = job.Enabled,
             ManagedByHub = job.ManagedByHub,
             ClientName = job.ClientName,
-            Sources = system,
+            Sources = sources,
             Storage = string.Join("; ", job.AllStorages.Select(storage => storage.Describe())),
             Schedule = DescribeSchedule(job.Schedule),
         };

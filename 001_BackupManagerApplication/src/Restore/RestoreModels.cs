@@ -18,7 +18,7 @@ public sealed record RestoreOptions
     /// <summary>Po obnově zopakuje kontrolu SHA-256 obnovených souborů.</summary>
     public bool VerifyChecksum { get; init; } = true;
     /// <summary>
-    /// Plná verifikace obnoveného obsahu (DB-pure I+R): u SQL dump datasetů navíc
+    /// Plná verifikace obnoveného obsahu: u SQL dump datasetů navíc
     /// atomicky importuje do izolované kopie cílové databáze a zkontroluje tabulky+řádky
     /// (důkaz obnovitelnosti), bez dotyku živé databáze. Vyžaduje ToolRegistry (ctor injection).
     /// </summary>

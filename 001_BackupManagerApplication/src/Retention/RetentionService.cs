@@ -79,7 +79,7 @@ public sealed class RetentionService : IRetentionService
         // Сервер может не прокидывать SZOS_* (SFTP-песочница QNAP — да): объём с его стороны тогда «нет данных», и отчёт выходил бы без объёма, хотя NAS он знает. Объём NAS — данные вида «накоплено»: достаточно любой другой задачи, которой он удаётся — и резерв не возвращается в экран, где его нет.
         capacity ??= await CapacityFromNeighboursAsync(job, cancellationToken).ConfigureAwait(false);
 
-        // Маркер — паспорт FTP-диска: 2 байта по FTP из уже открытой сессии. Читается всегда, не только когда объём не нашёлся на сервере: объём по диску и по песочнице может не совпадать, а сравнению важен факт «тот ли это диск» (GH-8).
+        // Маркер — паспорт FTP-диска: 2 байта по FTP из уже открытой сессии. Читается всегда, не только когда объём не нашёлся на сервере: объём по диску и по песочнице может не совпадать, а сравнению важен факт «тот ли это диск».
         var storageId = await StorageMarkerResolver
             .ResolveAsync(_storageFactory, job.Storage, _logger, cancellationToken, capacity).ConfigureAwait(false);
 
@@ -91,7 +91,7 @@ public sealed class RetentionService : IRetentionService
         };
     }
 
-    /// <summary>Объём того же диска, взятый у соседей по NAS: сетевая папка другого задания, а иначе — сеанс пользователя Windows (<see cref="ObservedCapacityStore"/>, раздел 3.49). Сначала смотрится SMB: это действующие данные опроса, а не наблюдение, которое что-то устарело задолго до задания; <c>null</c> — сосед на этом NAS неизвестен, и верить чужому NAS вне прежнего ручательства длины не на чем.</summary>
+    /// <summary>Объём того же диска, взятый у соседей по NAS: сетевая папка другого задания, а иначе — сеанс пользователя Windows (<see cref="ObservedCapacityStore"/>). Сначала смотрится SMB: это действующие данные опроса, а не наблюдение, которое что-то устарело задолго до задания; <c>null</c> — сосед на этом NAS неизвестен, и верить чужому NAS вне прежнего ручательства длины не на чем.</summary>
     private async Task<StorageCapacity?> CapacityFromNeighboursAsync(BackupJob job, CancellationToken cancellationToken)
     {
         // Neighbours are searched only for FTP and FTPS storage. Other kinds give no capacity.
@@ -287,7 +287,7 @@ public sealed class RetentionService : IRetentionService
         var listing = await JobArchiveCatalog
             .ListAsync(provider, job, _logger, cancellationToken).ConfigureAwait(false);
 
-        // У FTP нет «дата создания», только дата последнего изменения — по ней и оценивается возраст. Файл, свой по имени и по маркеру: то, что прервалось по ходу загрузки. Файл с дельта-правилом (раздел 3.14.2) — это сама копия, которую загружают не целиком: по нему возраст и размер не мерить.
+        // У FTP нет «дата создания», только дата последнего изменения — по ней и оценивается возраст. Файл, свой по имени и по маркеру: то, что прервалось по ходу загрузки. Файл с дельта-правилом — это сама копия, которую загружают не целиком: по нему возраст и размер не мерить.
         var now = _timeProvider.GetUtcNow();
         var removed = 0;
         foreach (var file in listing.OwnUploads)
@@ -311,7 +311,7 @@ public sealed class RetentionService : IRetentionService
 
             try
             {
-                // Путь берётся из листинга: каталоги задания под корнем не плоские — их столько, сколько ресурсов (раздел 3.45).
+                // Путь берётся из листинга: каталоги задания под корнем не плоские — их столько, сколько ресурсов.
                 var fullPath = RemotePath.EnsureInside(job.Storage.RemoteRootPath, file.FullPath, "очистка незавершённых загрузок");
                 // One failed deletion is logged and does not stop the rest. The count includes
                 // only files actually removed.
@@ -360,7 +360,7 @@ public sealed class RetentionService : IRetentionService
             }
         }
 
-        // Текущая цепочка ещё не набрала лимит: пока её не начнут замещать свежие копии, хранить прежнюю нужно — иначе после циклической полной копии и сбоя на её хвосте FTP опустел бы, а не хранил копий задания (GH-7).
+        // Текущая цепочка ещё не набрала лимит: пока её не начнут замещать свежие копии, хранить прежнюю нужно — иначе после циклической полной копии и сбоя на её хвосте FTP опустел бы, а не хранил копий задания.
         _logger.LogInformation(
             "Очистка старых копий задания «{JobName}»: копий {Count} при настроенных {Keep}, прежняя цепочка нужна, пока новая не наберёт столько же — ни одна копия не удаляется",
             job.Name, types.Count, keep);
@@ -368,7 +368,7 @@ public sealed class RetentionService : IRetentionService
         return types.Count;
     }
 
-    /// <summary>Сверяет метаданные каждой очищаемой копии с этим заданием. Сверки нет у копии без примечания, старее раздела 3.5: ей — только «Удалить всех», обозначенный явно. Возвращает: <c>false</c> — очистка остановлена целиком, пришла копия другого задания под имя этого; среди нечитаемых копий этой ошибки быть не может.</summary>
+    /// <summary>Сверяет метаданные каждой очищаемой копии с этим заданием. Сверки нет у копии без примечания: ей — только «Удалить всех», обозначенный явно. Возвращает: <c>false</c> — очистка остановлена целиком, пришла копия другого задания под имя этого; среди нечитаемых копий этой ошибки быть не может.</summary>
     private async Task<bool> VerifyVictimsAsync(
         IStorageProvider provider,
         BackupJob job,

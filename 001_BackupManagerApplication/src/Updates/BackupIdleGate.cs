@@ -8,8 +8,8 @@ namespace BackupManager.Application.Updates;
 /// </summary>
 /// <remarks>
 /// <para>
-/// Сначала взводится блокировка новых восстановлений, затем берутся все замки заданий через <see cref="JobLockManager.AcquireAllAsync"/> (<c>A-038</c>),
-/// после чего шлюз периодически проверяет, не осталось ли идущих восстановлений (<c>A-011</c>).
+/// Сначала взводится блокировка новых восстановлений, затем берутся все замки заданий через <see cref="JobLockManager.AcquireAllAsync"/>,
+/// после чего шлюз периодически проверяет, не осталось ли идущих восстановлений.
 /// </para>
 /// <para>
 /// Возвращаемый объект держит и замки, и блокировку до своего освобождения.
@@ -54,7 +54,7 @@ public sealed class BackupIdleGate : IUpdateGate
                     : $"Установка начнётся после окончания идущих копий ({running}).");
             }
 
-            // берутся все замки заданий сразу.
+            // Берутся все замки заданий сразу.
             lease = await _locks.AcquireAllAsync(cancellationToken);
 
             // Restores are polled, not awaited, because the registry offers no completion signal;

@@ -11,7 +11,7 @@ namespace BackupManager.Application.Updates;
 /// </para>
 /// <para>
 /// Пока взведена хотя бы одна блокировка из <see cref="BlockNewRestores"/>, новые восстановления не начинаются и получают текст последней блокировки
-/// как причину отказа (<c>A-011</c>).
+/// как причину отказа.
 /// </para>
 /// </remarks>
 public sealed class RestoreRegistry : IRestoreRegistry

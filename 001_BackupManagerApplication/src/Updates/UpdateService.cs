@@ -195,8 +195,8 @@ public sealed class UpdateService : IDisposable
             else if (state.Phase is UpdatePhase.Scheduled or UpdatePhase.Downloading)
                 next = next with { Phase = UpdatePhase.Failed, Message = "Обновление прервано перезапуском службы — нажмите «Обновить» ещё раз." };
             // Версия, которая не новее работающей, больше не предлагается.
-            var assigned = UpdateVersions.Parse(next.AvailableVersion);
-            if (assigned is not null && !UpdateVersions.IsNewer(assigned, _options.CurrentVersion))
+            var available = UpdateVersions.Parse(next.AvailableVersion);
+            if (available is not null && !UpdateVersions.IsNewer(available, _options.CurrentVersion))
                 next = next with
                 {
                     AvailableVersion = null, AvailableReleaseDate = null,

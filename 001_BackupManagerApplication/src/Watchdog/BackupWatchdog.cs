@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace BackupManager.Application.Watchdog;
 
 /// <summary>
-/// Смотрит за тем, живут ли регулярные копии (<c>A-006</c>).
+/// Смотрит за тем, живут ли регулярные копии.
 /// </summary>
 /// <remarks>
 /// <para>
