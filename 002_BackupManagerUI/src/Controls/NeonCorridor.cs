@@ -144,10 +144,10 @@ public sealed class NeonCorridor : FrameworkElement
             // x = center + side * scale * HalfWidth / depth, floor y = horizon +
             // scale / depth, ceiling y = horizon - scale * CeilingAboveCamera
             // / depth. `nearFog` fades the slab, seam and LEDs.
-            double uNear = horizon + scale / near;
-            double vNear = horizon - scale * CeilingAboveCamera / near;
-            double uFar = horizon + scale / far;
-            double vFar = horizon - scale * CeilingAboveCamera / far;
+            double floorNear = horizon + scale / near;
+            double ceilingNear = horizon - scale * CeilingAboveCamera / near;
+            double floorFar = horizon + scale / far;
+            double ceilingFar = horizon - scale * CeilingAboveCamera / far;
 
             int pattern = LedPatterns[Modulo(slot + travelled, LedPatterns.Length)];
 
@@ -165,22 +165,22 @@ public sealed class NeonCorridor : FrameworkElement
                 var rack = new StreamGeometry();
                 using (var ctx = rack.Open())
                 {
-                    ctx.BeginFigure(new Point(xNear, uNear), true, true);
-                    ctx.LineTo(new Point(xNear, vNear), false, false);
-                    ctx.LineTo(new Point(xFar, vFar), false, false);
-                    ctx.LineTo(new Point(xFar, uFar), false, false);
+                    ctx.BeginFigure(new Point(xNear, floorNear), true, true);
+                    ctx.LineTo(new Point(xNear, ceilingNear), false, false);
+                    ctx.LineTo(new Point(xFar, ceilingFar), false, false);
+                    ctx.LineTo(new Point(xFar, floorFar), false, false);
                 }
                 rack.Freeze();
                 dc.DrawGeometry(rackFill, null, rack);
 
                 // Seam down the rack's front lip.
-                dc.DrawLine(seam, new Point(xNear, uNear), new Point(xNear, vNear));
+                dc.DrawLine(seam, new Point(xNear, floorNear), new Point(xNear, ceilingNear));
 
                 // LED column close to the front lip.
-                DrawLeds(dc, ledBrush, ledRadius, pattern, 0.14, xNear, xFar, uNear, uFar, vNear, vFar);
+                DrawLeds(dc, ledBrush, ledRadius, pattern, 0.14, xNear, xFar, floorNear, floorFar, ceilingNear, ceilingFar);
                 // LED column further along the slab, with the pattern rotated.
                 DrawLeds(dc, ledBrush, ledRadius, pattern >> 2 | pattern << (LedRows - 2), 0.55,
-                    xNear, xFar, uNear, uFar, vNear, vFar);
+                    xNear, xFar, floorNear, floorFar, ceilingNear, ceilingFar);
             }
         }
     }

@@ -195,9 +195,9 @@ public sealed partial class JobDatabaseViewModel : ObservableObject
         Enabled = true;
         try
         {
-            if (!TryBuildForConnection(out var source, out var announce))
+            if (!TryBuildForConnection(out var source, out var warning))
             {
-                _dialogs.ShowWarning(announce, "Базы данных");
+                _dialogs.ShowWarning(warning, "Базы данных");
                 return;
             }
 

@@ -1123,7 +1123,7 @@ public sealed partial class JobEditorViewModel : ObservableObject
         }
 
         // A weekly schedule needs at least one day of the week selected.
-        if (ScheduleKind == ScheduleKind.Weekly && System.Linq.Enumerable.All(DaysOfWeek, d => !d.IsSelected))
+        if (ScheduleKind == ScheduleKind.Weekly && DaysOfWeek.All(d => !d.IsSelected))
         {
             error = "Выберите хотя бы один день недели.";
             return false;

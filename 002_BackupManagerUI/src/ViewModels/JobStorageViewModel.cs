@@ -348,12 +348,12 @@ public sealed partial class JobStorageViewModel : ObservableObject
         var current = NetworkPaths.Combine(Host, RemoteRootPath);
         var chosen = _dialogs.PickFolder("Папка для резервных копий", current);
         if (chosen is null) return;
-        string? serviceKind;
+        string? servicePath;
         // The path is converted to the form the service uses; an IOException from the conversion
         // is shown to the user and the fields stay unchanged.
-        try { serviceKind = NetworkPaths.ToServicePath(chosen); }
+        try { servicePath = NetworkPaths.ToServicePath(chosen); }
         catch (IOException ex) { _dialogs.ShowWarning(ex.Message, "Папка для резервных копий"); return; }
-        var (host, root) = NetworkPaths.Split(serviceKind);
+        var (host, root) = NetworkPaths.Split(servicePath);
         Host = host;
         RemoteRootPath = root;
     }

@@ -576,7 +576,7 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
 
     private async Task StartRestoreAsync(RestoreCommand command, string archiveName)
     {
-        var filesNote = ShowFolderOptions
+        var note = ShowFolderOptions
             ? ExistingFiles switch
             {
                 ExistingFiles.Replace => "\n\nВНИМАНИЕ: файлы, которые уже есть в папке, будут заменены.",
@@ -584,7 +584,6 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
                 _ => "\n\nФайлы, которые уже есть в папке, не тронутся."
             }
             : string.Empty;
-        var note = filesNote;
         if (command.RestoreDatabases)
         {
             // Checks run before the confirmation, so the user is never asked about a restore that
@@ -677,7 +676,7 @@ public sealed partial class RestoreViewModel(ServiceConnection connection, IDial
         // The proposed name is the item name, then "_из_копии_", then the backup's local creation
         // day and month, two digits each. Backups without an item name get an empty name.
         NewDatabaseName = value?.ItemName is { Length: > 0 } itemName
-            ? $"{(itemName)}_из_копии_{value.CreatedAt.ToLocalTime():dd_MM}"
+            ? $"{itemName}_из_копии_{value.CreatedAt.ToLocalTime():dd_MM}"
             : string.Empty;
         // The server list and chosen database belong to the previous backup's server, so both are
         // cleared.

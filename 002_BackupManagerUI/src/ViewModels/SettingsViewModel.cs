@@ -119,7 +119,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 	/// </summary>
 	public async Task RefreshAsync()
 	{
-		// Несохранённые правки не затираются периодическим обновлением (principle.md 2.3).
+		// Несохранённые правки не затираются периодическим обновлением.
 		// Полное обновление — кнопкой, когда черновик неважен.
 		if (IsDirty) return;
 		await LoadAsync();
@@ -227,7 +227,7 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 	{
 		if (!await _connection.EnsureAdminAsync()) return;
 		// Хранилище отчётов проверяется до сохранения и уходит службе вместе с прочими
-		// настройками (principle.md 6.2).
+		// настройками.
 		StorageTarget? reportStorage = null;
 		// The dedicated storage is only checked and prepared when it is the chosen destination. If
 		// the check fails, nothing is saved and IsDirty stays set.
@@ -382,13 +382,13 @@ public sealed partial class SettingsViewModel : ObservableObject, IRefreshable
 		var code = ResetCode.Trim();
 		// A code starting with "RP1." in any case is sent as a reset key. Anything else goes as a
 		// recovery code, and exactly one of the two fields is filled.
-		var key = code.StartsWith("RP1.", System.StringComparison.OrdinalIgnoreCase);
+		var isResetKey = code.StartsWith("RP1.", System.StringComparison.OrdinalIgnoreCase);
 		var request = new PasswordResetRequest
 		{
 			Login = ResetLogin.Trim(),
 			NewPassword = ResetPassword.Trim(),
-			RecoveryCode = key ? null : code,
-			ResetKey = key ? code : null,
+			RecoveryCode = isResetKey ? null : code,
+			ResetKey = isResetKey ? code : null,
 		};
 		var result = await _connection.TryInvokeAsync((client, token) =>
 			client.ResetAdminPasswordAsync(request, token));

@@ -29,7 +29,7 @@ public partial class PasswordResetWindow : Window
         // Проверка на стороне клиента — только для быстрой подсказки.
         if (PasswordBox.Password.Trim().Length < 8)
         {
-            ShowError($"Пароль должен быть не короче {8} знаков.");
+            ShowError("Пароль должен быть не короче 8 знаков.");
             return;
         }
 
