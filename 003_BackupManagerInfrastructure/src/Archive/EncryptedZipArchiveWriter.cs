@@ -114,9 +114,9 @@ public sealed class EncryptedZipArchiveWriter(
                         totalBytes += file.SizeBytes;
                         // The first path segment is the source key: "Docs/a/b.txt" counts under
                         // "Docs"; a path without '/' counts under the whole path.
-                        var source0 = file.ArchivePath.Split('/', 2)[0];
-                        var currentSoFar = perSource.GetValueOrDefault(source0);
-                        perSource[source0] = (currentSoFar.Files + 1, currentSoFar.Bytes + file.SizeBytes);
+                        var sourceKey = file.ArchivePath.Split('/', 2)[0];
+                        var currentSoFar = perSource.GetValueOrDefault(sourceKey);
+                        perSource[sourceKey] = (currentSoFar.Files + 1, currentSoFar.Bytes + file.SizeBytes);
 
                         progress?.Report(new ArchiveWriteProgress(fileCount, totalBytes, file.ArchivePath));
                     }

@@ -274,7 +274,7 @@ public sealed class SqliteDatabase
     {
         public override void SetValue(IDbDataParameter parameter, DateTimeOffset? value)
             => parameter.Value = value is { } offset
-                ? (object)offset.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture)
+                ? offset.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture)
                 : DBNull.Value;
 
         /// <summary>

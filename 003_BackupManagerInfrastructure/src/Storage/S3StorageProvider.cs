@@ -484,8 +484,8 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
             // The source is deleted only after the copy succeeds. If the copy fails, the source
             // stays. If this delete fails, both objects exist and the error is still thrown.
             await _s3.DeleteObjectAsync(_bucket, source, cancellationToken);
-            if (lockUntil is { } u)
-                _logger.LogInformation("Копия {Path} защищена от удаления до {Until:dd.MM.yyyy}", to, u);
+            if (lockUntil is { } retainUntil)
+                _logger.LogInformation("Копия {Path} защищена от удаления до {Until:dd.MM.yyyy}", to, retainUntil);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
@@ -641,20 +641,20 @@ public sealed class S3StorageProvider : IStorageProvider, IAsyncDisposable
         var where = $"Операция «{operation}», путь «{path}», сервис {_target.Host}, бакет «{_bucket}», ключ доступа «{_target.Username}»";
         return ex switch
         {
-            AmazonS3Exception a when a.StatusCode == HttpStatusCode.Forbidden
-                || a.ErrorCode is "InvalidAccessKeyId" or "SignatureDoesNotMatch"
+            AmazonS3Exception s3Error when s3Error.StatusCode == HttpStatusCode.Forbidden
+                || s3Error.ErrorCode is "InvalidAccessKeyId" or "SignatureDoesNotMatch"
                 =>
                 new StorageException(ErrorCategory.Authentication,
                     "Сервис S3 не принял ключ доступа или у ключа нет прав на этот бакет.",
-                    $"{where}. {a.StatusCode} {a.ErrorCode}: {a.Message}", ex),
-            AmazonS3Exception a when a.ErrorCode == "NoSuchBucket" =>
+                    $"{where}. {s3Error.StatusCode} {s3Error.ErrorCode}: {s3Error.Message}", ex),
+            AmazonS3Exception s3Error when s3Error.ErrorCode == "NoSuchBucket" =>
                 new StorageException(ErrorCategory.Configuration,
                     $"Бакета «{_bucket}» нет: проверьте имя бакета.",
-                    $"{where}. {a.ErrorCode}: {a.Message}", ex),
-            AmazonS3Exception a =>
+                    $"{where}. {s3Error.ErrorCode}: {s3Error.Message}", ex),
+            AmazonS3Exception s3Error =>
                 new StorageException(ErrorCategory.StorageFull,
                     "Сервис S3 вернул ошибку при выполнении команды.",
-                    $"{where}. HTTP {(int)a.StatusCode} {a.ErrorCode}: {a.Message}", ex),
+                    $"{where}. HTTP {(int)s3Error.StatusCode} {s3Error.ErrorCode}: {s3Error.Message}", ex),
             HttpRequestException or AmazonClientException or IOException =>
                 new StorageException(ErrorCategory.Network,
                     "Не удалось связаться с сервисом S3: проверьте адрес и доступность сети.",

@@ -9,7 +9,6 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Sftp;
-using PRT = Renci.SshNet.PrivateKeyAuthenticationMethod;
 
 namespace BackupManager.Infrastructure.Storage;
 
@@ -39,7 +38,7 @@ public sealed class SftpStorageProvider : IStorageProvider
         // One secret field carries either a password or a private key; any text that starts with
         // "-----BEGIN" and mentions "PRIVATE KEY" is treated as a key.
         var authentication = IsPrivateKey(password)
-            ? (AuthenticationMethod)new PRT(target.Username, ReadPrivateKey(password, target))
+            ? (AuthenticationMethod)new PrivateKeyAuthenticationMethod(target.Username, ReadPrivateKey(password, target))
             : new PasswordAuthenticationMethod(target.Username, password);
         var connection = new ConnectionInfo(target.Host.Trim(), target.Port, target.Username, authentication)
         {

@@ -375,10 +375,9 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             return null;
 
         var xml = XDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-        var dav = Dav;
         long? Find(string name)
         {
-            var text = xml.Descendants(dav + name).FirstOrDefault()?.Value;
+            var text = xml.Descendants(Dav + name).FirstOrDefault()?.Value;
             // Negative or non-numeric values count as absent. Some servers report a negative
             // available quota when it is unknown or unlimited.
             return long.TryParse(text, out var v) && v >= 0 ? v : null;
@@ -741,8 +740,8 @@ public sealed class WebDavStorageProvider : IStorageProvider, IAsyncDisposable
             HttpRequestException e => new StorageException(ErrorCategory.Network,
                 $"Не удалось подключиться к {_baseUri.Host}: проверьте адрес и доступность сети. {e.Message}",
                 $"{technical}. HttpRequestException ({e.HttpRequestError}): {e.Message} {e.InnerException?.Message}", ex),
-            IOException e2 => new StorageException(ErrorCategory.Network,
-                "Соединение с сервером прервано во время передачи данных.", $"{technical}. {e2.GetType().Name}: {e2.Message}", ex),
+            IOException io => new StorageException(ErrorCategory.Network,
+                "Соединение с сервером прервано во время передачи данных.", $"{technical}. {io.GetType().Name}: {io.Message}", ex),
             _ => new StorageException(ErrorCategory.Unknown,
                 "При работе с хранилищем произошла непредвиденная ошибка.", $"{technical}. {ex.GetType().Name}: {ex.Message}", ex)
         };
